@@ -1,5 +1,5 @@
 using NisWO;
-using AllaTor.API.Basic;
+using AllaTor.API;
 using AllaTor.Forms;
 using System;
 using System.Diagnostics;
@@ -155,6 +155,7 @@ namespace AllaTor
             // Published before the API failure handler and the duplicate-launch watcher, both of
             // which marshal onto this form.
             Global.MainForm = mainForm;
+            Global.AuthIpcServer = new AppCertification.IpcServer();
 
             Global.basicAPI.OnApiFailed += (s,e)=>{
                 // API failures can arrive on worker threads, so the dialog is shown on the UI
@@ -209,7 +210,7 @@ namespace AllaTor
             {
                 // Directories are judged by last write time here. The earlier pass used creation
                 // time. Failures per entry are ignored.
-                long time = Environment.TickCount64;
+                long time = System.Environment.TickCount64;
                 var entries = Directory.EnumerateDirectories(Global.CrashDumpDirectory) ;
                 foreach(string path in entries)
                 {

@@ -241,7 +241,7 @@ namespace AllaTor.API
 
     class VersionCheckResult : JsonGenericResult
     {
-        public Version? Version;
+        public Version Version;
 
         public VersionCheckResult() : base()
         { }
@@ -258,12 +258,11 @@ namespace AllaTor.API
         {
             if (jsonDocument != null)
             {
-                // An unparsable version string leaves Version null instead of throwing, so callers
-                // must check it for null.
+                // A part that is not a number throws, and the reply is then reported as failed.
                 if (jsonDocument.RootElement.TryGetProperty("version", out JsonElement versionElement))
                 {
                     string version = versionElement.GetString()!;
-                    Version.TryParse(version, out this.Version);
+                    Version.TryParse(version, null, out this.Version);
                 }
             }
 

@@ -1,4 +1,5 @@
 using AllaTor;
+using AllaTor.Environment;
 using NisWO;
 using NisWO.API;
 using System.Net;
@@ -50,7 +51,7 @@ namespace AllaTor.API
 
             _launcherAPI = new LauncherAPI();
             LauncherAPI.AddAppLog = Global.AddLog;
-            _launcherAPI.Initialize(_httpClient, productName, "pc.fenlavo.jp");
+            _launcherAPI.Initialize(_httpClient, productName, Const.EnvironmentHost);
             // Blocks the constructor until setup finishes; calling this from a thread with a
             // single-threaded synchronization context can deadlock if SetBasic awaits back onto
             // it.
@@ -133,11 +134,11 @@ namespace AllaTor.API
         HttpClient _httpClient;
 
         public async Task<T?> CallPostAPI<T>(string url, ApiParamNoToken param, Func<HttpResponseMessage, bool>? IliegalStatusCallback = null, bool postConfigureAwait = true) where T : JsonDocumentResult, new()
-            => await PostToJsonFormatResult<T>("https://pc.fenlavo.jp/" + url, param, false, IliegalStatusCallback, postConfigureAwait);
+            => await PostToJsonFormatResult<T>(Const.EnvironmentURL + url, param, false, IliegalStatusCallback, postConfigureAwait);
 
         public async Task<T?> CallPostAPI<T>(string url, ApiParamToken param, bool NoUseRefresh = false, Func<HttpResponseMessage, bool>? IliegalStatusCallback = null, bool postConfigureAwait = true) where T : JsonDocumentResult, new()
         {
-            var JsonResult = await PostToJsonFormatResult<T>("https://pc.fenlavo.jp/" + url, param, NoUseRefresh, IliegalStatusCallback, postConfigureAwait);
+            var JsonResult = await PostToJsonFormatResult<T>(Const.EnvironmentURL + url, param, NoUseRefresh, IliegalStatusCallback, postConfigureAwait);
             return JsonResult;
         }
 

@@ -8,7 +8,7 @@ using System.Text.Json;
 
 namespace AllaTor.Forms
 {
-    public partial class DirectorySelectForm : Form
+    public partial class DirectorySelectForm : System.Windows.Forms.Form
     {
         /// <summary>
         /// This is the smallest window size while resizing, and the starting size when placed in
@@ -16,7 +16,7 @@ namespace AllaTor.Forms
         /// </summary>
         private static readonly int MinWinWidth = 600;
         private static readonly int MinWinHeight = 510;
-        private static readonly Uri PageUri = new Uri("https://pc.launcher.example//front/install_dir.html");
+        private static readonly Uri PageUri = new Uri(Const.EnvironmentURL + "/front/install_dir.html");
 
         /// <summary>
         /// インストール先パス、ダイアログ表示後は設定される
@@ -61,7 +61,7 @@ namespace AllaTor.Forms
                 r.Right = r.Left + cx;
                 r.Bottom = r.Top + cy;
 
-                Util.Form.AdjustWindowRect(this, CreateParams.ExStyle, MinWinWidth, MinWinHeight, ref r);
+                Util.Form.AdjustWindowRect(this, CreateParams.ExStyle, MinWinWidth, MinWinHeight, ref r, 3);
                 this.Size = new Size(r.Width, r.Height);
                 this.Left = r.Left;
                 this.Top = r.Top;
@@ -160,7 +160,7 @@ namespace AllaTor.Forms
         protected override void WndProc(ref Message m)
         {
             // 戻り値を param に格納する
-            if (m.Msg == WM.WM_SIZING)
+            if (m.Msg == (int)WinMsg.WM_SIZING)
             {
                 // lParam points to the drag rectangle and wParam names the edge being dragged. The
                 // adjusted rectangle is written back into that buffer so the drag follows it.
@@ -173,7 +173,7 @@ namespace AllaTor.Forms
                 m.Result = IntPtr.Zero;
             }
             // 最大最小サイズ指定
-            else if (m.Msg == WM.WM_GETMINMAXINFO)
+            else if (m.Msg == (int)WinMsg.WM_GETMINMAXINFO)
             {
                 // The maximized size and position are pinned to the current bounds, so maximizing
                 // leaves the window where it is. Returning here keeps base from overwriting the

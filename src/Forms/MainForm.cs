@@ -19,6 +19,7 @@ using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using AllaTor.API;
+using AllaTor.Environment;
 using AllaTor.Util;
 using AllaTor.Windows;
 using NisWO;
@@ -31,7 +32,7 @@ namespace AllaTor.Forms
 
 		private Dictionary<string, PostMethodInfo> postMethods_ = new Dictionary<string, PostMethodInfo>();
 		private DebugForm _dbgForm = new DebugForm();
-		private readonly Uri toppageUri = new Uri(@"https://pc.store.example//front/login.html");
+		private readonly Uri toppageUri = new Uri(Const.EnvironmentURL + "/front/login.html");
 
 		public bool IsClosingApp { get { return _closeOk; } }
 		private bool _closeOk = false;

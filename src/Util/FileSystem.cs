@@ -98,6 +98,12 @@ namespace AllaTor.Util
         /// </summary>
         public static void SetOwners(string path, bool recursive)
         {
+            // Off Windows (Mono) new files belong to the user who makes them and there are no
+            // ACLs to read, so there is no owner to fix.
+            if( System.Environment.OSVersion.Platform == PlatformID.Unix )
+            {
+                return;
+            }
             if( Directory.Exists(path) || File.Exists(path) )
             {
                 // Holds every entry to fix. The root is always added, even when it is already

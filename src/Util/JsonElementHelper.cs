@@ -47,7 +47,7 @@ namespace AllaTor.Util
         /// new T() supplies the fallback value that the three-argument overload uses when the
         /// property is missing.
         /// </summary>
-        public bool GetProperty<T>(string propertyName, out T outValue) where T : IParsable<T>, new()
+        public bool GetProperty<T>(string propertyName, out T outValue) where T : new()
         {
             return GetProperty(propertyName, out outValue, new T());
         }
