@@ -100,7 +100,9 @@ namespace AllaTor
         {
             if (Uri.TryCreate(Arg(param, "url"), UriKind.Absolute, out var uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps))
             {
-                using var process = Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true });
+                // Mono's shell execute can't open a URL: there the desktop's opener is started itself.
+                var info = Type.GetType("Mono.Runtime") == null ? new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true } : new ProcessStartInfo("xdg-open", uri.AbsoluteUri);
+                using var process = Process.Start(info);
             }
             return Task.CompletedTask;
         }
