@@ -51,7 +51,8 @@ namespace AllaTor.Windows
         [DllImport("user32.dll")]
         internal static extern bool AdjustWindowRectEx(ref RECT lpRect, int dwStyle, bool bMenu, int dwExStyle);
 
-        [DllImport("kernel32.dll")]
+        // "kernel32" without ".dll": Mono maps "kernel32.dll" to its own runtime, which lacks this.
+        [DllImport("kernel32")]
         internal static extern bool GetNamedPipeClientProcessId(IntPtr Pipe, out uint ClientProcessId);
     }
 }

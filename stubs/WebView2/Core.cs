@@ -13,9 +13,14 @@ namespace Microsoft.Web.WebView2.Core
             UserDataFolder = userDataFolder ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
                 Path.GetFileName(AppDomain.CurrentDomain.FriendlyName) + ".WebView2");
 
+        // Like the real one, it makes the user data folder (the launcher keeps its own files there too).
         public static Task<CoreWebView2Environment> CreateAsync(string? browserExecutableFolder = null,
-            string? userDataFolder = null, CoreWebView2EnvironmentOptions? options = null) =>
-            Task.FromResult(new CoreWebView2Environment(userDataFolder));
+            string? userDataFolder = null, CoreWebView2EnvironmentOptions? options = null)
+        {
+            var environment = new CoreWebView2Environment(userDataFolder);
+            Directory.CreateDirectory(environment.UserDataFolder);
+            return Task.FromResult(environment);
+        }
     }
 
     public class CoreWebView2Settings

@@ -1,5 +1,5 @@
 /* Stand-in for the Win32 user32.dll / kernel32.dll functions the launcher P/Invokes, for Mono on Linux.
- * Mono maps [DllImport("user32.dll")] / ("kernel32.dll") to libuser32.so / libkernel32.so beside the exe;
+ * Mono maps [DllImport("user32.dll")] / ("kernel32") to libuser32.so / libkernel32.so beside the exe;
  * this one source is built under both names:
  *   gcc -shared -fPIC -O2 -o libuser32.so winapi.c && cp libuser32.so libkernel32.so
  * X11 windows have no Win32 styles or frame metrics, and Mono's named pipes are Unix sockets. */
