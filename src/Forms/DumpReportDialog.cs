@@ -381,7 +381,8 @@ namespace AllaTor.Forms
 			int indexOfOffset = type == DumpReportType.Crash ? 0 : 1;
 
 			DateTime startTime = process.StartTime;
-			DateTime endTime   = process.HasExited ? process.ExitTime : DateTime.Now;
+			// Mono can't tell when a process it did not start exited (it gives year 1601): now stands in.
+			DateTime endTime   = process.HasExited && process.ExitTime >= startTime ? process.ExitTime : DateTime.Now;
 			int procId = process.Id;
 			var dir = Directory.EnumerateDirectories(Global.CrashDumpDirectory).Where(x =>
 				{
