@@ -123,7 +123,7 @@ namespace AllaTor
         #region Install
         private void Progress(string gameId, double percent)
         {
-            _ = Callback("game_download_progress", gameId, Math.Round(percent, 1));
+            _ = Callback("game_download_progress", gameId, (int)percent);
         }
 
         private static string ResultName(InstallResult result)

@@ -117,6 +117,17 @@ namespace Tests
             }
         }
 
+        public static void Until(Func<bool> condition, int seconds = 30)
+        {
+            var end = DateTime.UtcNow.AddSeconds(seconds);
+            while (!condition())
+            {
+                if (DateTime.UtcNow > end)
+                    throw new Xunit.Sdk.XunitException($"condition not met within {seconds} s");
+                Thread.Sleep(50);
+            }
+        }
+
         /// <summary>Runs a page handler as MainForm does (on the thread pool) and returns the output it made.</summary>
         internal static string Call(Func<Dictionary<string, string>, Task> handler, params string[] keyValues)
         {
@@ -169,8 +180,8 @@ namespace Tests
             return string.Concat(md5.ComputeHash(File.ReadAllBytes(path)).Select(b => b.ToString("x2")));
         }
 
-        /// <summary>Relative path (with '/') → MD5 of every file under dir.</summary>
-        public static Dictionary<string, string> Tree(string dir) =>
-            Directory.GetFiles(dir, "*", SearchOption.AllDirectories).ToDictionary(f => f.Substring(dir.Length + 1).Replace('\\', '/'), Md5);
+        /// <summary>"relative/path md5" of every file under dir, one a line, sorted.</summary>
+        public static string Tree(string dir) => string.Join("\n", Directory.GetFiles(dir, "*", SearchOption.AllDirectories)
+            .Select(f => f.Substring(dir.Length + 1).Replace('\\', '/') + " " + Md5(f)).OrderBy(x => x, StringComparer.Ordinal));
     }
 }

@@ -1,0 +1,101 @@
+// Tests of the rules the jobs rest on that need no server: reply parsing, download progress, the log
+// ring buffer and the 16:9 window snapping (a real Form handle: run under xvfb).
+using System.Text.Json;
+using AllaTor;
+using AllaTor.API;
+using AllaTor.Util;
+using AllaTor.Windows;
+using Xunit;
+
+namespace Tests
+{
+    public class RuleTests
+    {
+        // JsonElementHelper.GetProperty: a JSON string or raw number parses; a missing or unparsable value gives the fallback.
+        [Theory]
+        [InlineData("{\"v\":\"42\"}", true, 42)]
+        [InlineData("{\"v\":42}", true, 42)]
+        [InlineData("{\"v\":\"4x\"}", false, 7)]
+        [InlineData("{}", false, 7)]
+        public void GetProperty_parses_or_falls_back(string json, bool found, int value)
+        {
+            using var doc = JsonDocument.Parse(json);
+            Assert.Equal(found, new JsonElementHelper(doc.RootElement).GetProperty("v", out int result, 7));
+            Assert.Equal(value, result);
+        }
+
+        const string GoodFileInfo = "{\"base_url\":\"http://h/f/\",\"install_forlder_name\":\"G\",\"file_possessed\":\"m\"," +
+            "\"file_data\":[{\"id\":1,\"file_size\":3,\"dest_path\":\"a\",\"md5\":\"00\\r\\n\"},{\"id\":2,\"file_size\":4,\"dest_path\":\"b\",\"md5\":\"11\"}]," +
+            "\"file_delta\":{\"update\":[{\"id\":1,\"diff_vid\":1,\"diff_file_size\":2,\"previous_file_size\":2,\"diff_md5\":\"d\",\"previous_md5\":\"p\"}]," +
+            "\"addition\":[{\"id\":2}],\"remove\":[{\"file_name\":\"old\"}]}}";
+
+        // GameFileInfoResult: a whole reply fills the file list and its deltas; a bad reply is rejected as a whole.
+        [Theory]
+        [InlineData(null, null)]
+        [InlineData("\"base_url\":\"http://h/f/\",", "")]
+        [InlineData("\"file_size\":4", "\"file_size\":0")]
+        [InlineData("\"update\":[{\"id\":1,", "\"update\":[{\"id\":9,")]
+        public void GameFileInfo_reply_is_taken_whole_or_rejected(string? replace, string? with)
+        {
+            using var doc = JsonDocument.Parse(replace == null ? GoodFileInfo : GoodFileInfo.Replace(replace, with));
+            var result = new GameFileInfoResult();
+            if (replace != null)
+            {
+                Assert.Throws<ExceptionInvalidJsonParam>(() => result.ParseToResult(doc));
+                Assert.Empty(result.GameData.fileInfos);
+                return;
+            }
+            result.ParseToResult(doc);
+            var data = result.GameData;
+            Assert.Equal("http://h/f/1/1", data.GetFullUrl(data.update.Single()));
+            Assert.Equal(("00", 2L, "p"), (data.fileInfos[0].MD5, data.update[0].DiffFileSize, data.update[0].PreviousMD5));
+            Assert.Equal(("b", "old"), (data.additional.Single().Dest, data.remove.Single().Path));
+        }
+
+        // DownloadProgress: the finish callback fires once on reaching the size; Reset takes the bytes back out of the total.
+        [Fact]
+        public void DownloadProgress_finishes_once_and_resets_the_total()
+        {
+            var container = new DownloadProgressContainer();
+            int finished = 0;
+            var a = new DownloadProgress(100, container, _ => finished++);
+            var b = new DownloadProgress(300, container);
+            a.AdddProgress(60);
+            b.AdddProgress(40);
+            Assert.Equal(25.0, container.ProgressPer);
+            a.AdddProgress(40);
+            b.Reset();
+            Assert.Equal((1, 100L, false), (finished, container.Progress, container.IsFinish));
+            b.AdddProgress(300);
+            Assert.Equal((1, 100.0, true), (finished, container.ProgressPer, container.IsFinish));
+        }
+
+        // LineStringBuffer: lines come out oldest first, and a full ring drops the oldest line.
+        [Fact]
+        public void LineStringBuffer_keeps_the_newest_lines_in_order()
+        {
+            var ring = new LineStringBuffer(3);
+            ring.AddString("a");
+            ring.AddString("b");
+            Assert.Equal("a\nb\n", ring.ToString().Replace("\r", ""));
+            ring.AddString("c");
+            ring.AddString("d");
+            Assert.Equal("b\nc\nd\n", ring.ToString().Replace("\r", ""));
+        }
+
+        // 5: a window being resized (WM_SIZING edge in WParam) snaps to a 16:9 client area of at least 960x540.
+        [Theory]
+        [InlineData(2, 0, 0, 1600, 800, 0, 0, 1600, 900)]      // right edge: height follows width at the bottom
+        [InlineData(4, 100, 100, 1700, 900, 100, 0, 1700, 900)] // top-left corner: height follows width at the top
+        [InlineData(6, 0, 0, 1000, 900, 0, 0, 1600, 900)]      // bottom edge: width follows height at the right
+        [InlineData(2, 10, 20, 800, 300, 10, 20, 970, 560)]    // too small: 960x540 from the top-left corner
+        public void Resized_window_snaps_to_16_9(int edge, int l, int t, int r, int b, int l2, int t2, int r2, int b2)
+        {
+            using var form = new System.Windows.Forms.Form();
+            _ = form.Handle;
+            var rect = new RECT { Left = l, Top = t, Right = r, Bottom = b };
+            AllaTor.Util.Form.AdjustWindowRect(form, 0, 960, 540, ref rect, edge);
+            Assert.Equal((l2, t2, r2, b2), (rect.Left, rect.Top, rect.Right, rect.Bottom));
+        }
+    }
+}
