@@ -37,20 +37,19 @@ namespace Tests
         public static readonly Recorder Out = new Recorder();
         public const string AliceCode = "alice-auth-1";
         public readonly string Root = Path.Combine(Path.GetTempPath(), "allator-tests-" + Guid.NewGuid().ToString("N").Substring(0, 8));
-        public readonly string Data, Repo;
+        public readonly string Data;
         public readonly int Port;
         public StoreServer.Server Server;
         internal MainForm Form = null!;
         internal PostScript Page => Form.postScript;
-        readonly bool appDataExisted;
 
         public Launcher()
         {
-            Repo = AppDomain.CurrentDomain.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(Repo, "stubs", "data")))
-                Repo = Path.GetDirectoryName(Repo.TrimEnd('/')) ?? throw new DirectoryNotFoundException("stubs/data");
+            var repo = AppDomain.CurrentDomain.BaseDirectory; // tests/bin/Debug/net48/: the repo is above it
+            while (!Directory.Exists(Path.Combine(repo, "stubs", "data")))
+                repo = Path.GetDirectoryName(repo.TrimEnd('/')) ?? throw new DirectoryNotFoundException("stubs/data");
             Data = Path.Combine(Root, "store");
-            CopyDir(Path.Combine(Repo, "stubs", "data"), Data);
+            CopyDir(Path.Combine(repo, "stubs", "data"), Data);
             // Like stubs/start-server.sh: the stand-in game goes into every game version folder.
             foreach (var dir in Directory.GetDirectories(Path.Combine(Data, "games")).Concat(Directory.GetDirectories(Path.Combine(Data, "next"))).SelectMany(Directory.GetDirectories))
                 File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Game.exe"), Path.Combine(dir, "Game.exe"));
@@ -65,13 +64,14 @@ namespace Tests
             Console.SetOut(Out);
             Server = StartServer();
 
-            appDataExisted = Directory.Exists(Path.GetDirectoryName(Global.AppDataDirectory));
-            File.Delete(Path.Combine(Global.AppDataDirectory, "install.json"));
             Global.Initialize();
+            File.Delete(Path.Combine(Global.AppDataDirectory, "install.json")); // left by a run that was cut short
             Global.DownloadCacheDirectory = Path.Combine(Root, "cache");
             Global.LoadInstallInfomation();
             Global.Setting.Load();
 
+            // The main window must be the first control made in this process: Mono's
+            // WindowsFormsSynchronizationContext posts every await to the thread of the first control.
             var ready = new ManualResetEventSlim();
             var ui = new Thread(() =>
             {
@@ -97,7 +97,6 @@ namespace Tests
         {
             Server.Stop();
             try { Directory.Delete(Root, true); } catch (Exception) { }
-            try { Directory.Delete(appDataExisted ? Global.AppDataDirectory : Path.GetDirectoryName(Global.AppDataDirectory)!, true); } catch (Exception) { }
         }
 
         internal WebView2 WebView => Form.Controls.OfType<WebView2>().Single();

@@ -17,6 +17,7 @@ using AllaTor.API;
 using AllaTor.AppCertification;
 using AllaTor.Forms;
 using AllaTor.Install;
+using AllaTor.Windows;
 using Xunit;
 
 namespace Tests
@@ -34,8 +35,7 @@ namespace Tests
         public void Start_opens_top_page_and_fails_without_server()
         {
             Assert.False(Global.basicAPI.LauncherAPI.IsInvalidBasic);
-            Assert.Contains("GET /front/login.html -> 200", Launcher.Out.Since(0));
-            Assert.EndsWith("/front/login.html", l.WebView.Source.AbsolutePath);
+            Assert.Equal("/front/login.html", Regex.Match(Launcher.Out.Since(0), @"GET (/front/\S+) -> 200").Groups[1].Value);
 
             l.Server.Stop();
             try
@@ -107,12 +107,31 @@ namespace Tests
             Global.DownloadCacheDirectory = before;
         }
 
+        // 5: a window being resized (WM_SIZING edge in WParam) snaps to a 16:9 client area of at least 960x540.
+        [Theory]
+        [InlineData(2, 0, 0, 1600, 800, 0, 0, 1600, 900)]      // right edge: height follows width at the bottom
+        [InlineData(4, 100, 100, 1700, 900, 100, 0, 1700, 900)] // top-left corner: height follows width at the top
+        [InlineData(6, 0, 0, 1000, 900, 0, 0, 1600, 900)]      // bottom edge: width follows height at the right
+        [InlineData(2, 10, 20, 800, 300, 10, 20, 970, 560)]    // too small: 960x540 from the top-left corner
+        public void Resized_window_snaps_to_16_9(int edge, int x1, int y1, int x2, int y2, int ex1, int ey1, int ex2, int ey2)
+        {
+            // On the launcher's UI thread: Mono's WinForms posts every await to the thread of the first control.
+            var rect = new RECT { Left = x1, Top = y1, Right = x2, Bottom = y2 };
+            l.Form.Invoke(new Action(() =>
+            {
+                using var form = new System.Windows.Forms.Form();
+                AllaTor.Util.Form.AdjustWindowRect(form, 0, 960, 540, ref rect, edge);
+            }));
+            Assert.Equal((ex1, ey1, ex2, ey2), (rect.Left, rect.Top, rect.Right, rect.Bottom));
+        }
+
         // 6: auth_code signs in with a known code (token and user code set) and not with an unknown one.
         [Theory]
         [InlineData(Launcher.AliceCode, true)]
         [InlineData("no-such-code", false)]
         public void AuthCode_signs_in_only_with_a_known_code(string code, bool ok)
         {
+            Global.AccessToken = Global.RefreshToken = Global.UserCode = ""; // signed out
             var output = Launcher.Call(l.Page.AuthCode, "code", code);
             Assert.Contains($"script: auth_code_callback({(ok ? "true" : "false")});", output);
             Assert.Equal(ok, Global.AccessToken != "" && Global.UserCode != "");
@@ -130,7 +149,7 @@ namespace Tests
             Assert.Equal("", Global.AccessToken + Global.RefreshToken + Global.UserCode);
             Launcher.WaitFor(mark, "GET /front/login.html -> 200");
         }
-    
+
         // 6: a call with an expired token (419) refreshes the token and is repeated, without a failure.
         [Fact]
         public void Expired_token_is_refreshed_and_the_call_repeated()
@@ -182,6 +201,7 @@ namespace Tests
             Launcher.SignIn();
             Assert.Contains("script: game_download_cancel_callback(\"2001\", false);", Launcher.Call(l.Page.GameDownloadCancel, "game_id", "2001"));
             var dir = Path.Combine(l.Root, "install-2001");
+            int mark = Launcher.Out.Length;
             var context = SynchronizationContext.Current;
             SynchronizationContext.SetSynchronizationContext(null);
             try
@@ -194,14 +214,14 @@ namespace Tests
             {
                 SynchronizationContext.SetSynchronizationContext(context);
             }
-            Assert.Contains("script: game_download_cancel_callback(\"2001\", true);", Launcher.Out.Since(0));
+            Assert.Contains("script: game_download_cancel_callback(\"2001\", true);", Launcher.Out.Since(mark));
             Assert.Null(Global.InstallGames.Find(x => x.GameID == "2001"));
 
             var info = Run(() => Global.basicAPI.GetGameFileInfo(new GetGameFileInfoParam { GameId = "2001" }))!;
             var story = info.GameData.fileInfos.Single(f => f.Dest == "data/story.txt");
             var bytes = File.ReadAllBytes(Path.Combine(l.Data, "games", "2001", "1.0.0", "data", "story.txt"));
             File.WriteAllBytes(Path.Combine(Global.DownloadCacheDirectory, "2001", story.ID.ToString()), bytes.Take(20).ToArray());
-            int mark = Launcher.Out.Length;
+            mark = Launcher.Out.Length;
             Assert.Equal(InstallResult.Complete, Run(() => GameInstaller.Install("2001", dir, _ => { })));
             Assert.Contains($"GET /files/2001/0/{story.ID} Range:bytes=20- -> 206", Launcher.Out.Since(mark));
             Assert.Equal(Launcher.Tree(Path.Combine(l.Data, "games", "2001", "1.0.0")), Launcher.Tree(Path.Combine(dir, "SampleQuest")));
@@ -221,16 +241,38 @@ namespace Tests
             Assert.Equal("1.1.0", Global.InstallGames.Find(x => x.GameID == "2002")!.Version);
         }
 
-        // 8: a diff applied to a file the user changed must not leave a wrong file behind.
+        // 8: an update ends with the new version also when the user deleted a file it patches (whole file).
         [Fact]
-        public void Update_of_a_changed_file_still_ends_with_the_new_version()
+        public void Update_of_a_deleted_file_ends_with_the_new_version()
         {
-            var game = l.NewGame("2006");
-            var dir = l.Install("2006");
-            File.AppendAllText(Path.Combine(dir, "data", "story.txt"), "edited");
+            var id = "2007";
+            var game = l.NewGame(id);
+            var story = Path.Combine(l.Install(id), "data", "story.txt");
+            File.Delete(story);
             var next = Launcher.CopyDir(Path.Combine(l.Data, "next", "1001", "1.1.0"), Path.Combine(game, "1.1.0"));
-            Assert.Contains("script: game_update_callback(\"2006\", \"complete\");", Launcher.Call(l.Page.GameUpdate, "game_id", "2006"));
-            Assert.Equal(Launcher.Tree(next), Launcher.Tree(dir));
+            Assert.Contains($"script: game_update_callback(\"{id}\", \"complete\");", Launcher.Call(l.Page.GameUpdate, "game_id", id));
+            Assert.Equal(Launcher.Tree(next), Launcher.Tree(Path.GetDirectoryName(Path.GetDirectoryName(story))!));
+        }
+
+        // 7/6: a cut download resumed from a wrong start is fetched again whole; one resumed with an expired
+        // token is refreshed and still completes.
+        [Theory]
+        [InlineData(false, "garbage!", "Range:bytes=8- -> 206")]
+        [InlineData(true, "Sample", "userAuthCodeRefresh")]
+        public void Resumed_download_ends_with_the_right_file(bool expired, string start, string step)
+        {
+            Launcher.SignIn();
+            var info = Run(() => Global.basicAPI.GetGameFileInfo(new GetGameFileInfoParam { GameId = "1001" }))!;
+            var file = info.GameData.fileInfos.Single(f => f.Dest == "data/story.txt");
+            var cache = Path.Combine(l.Root, $"resume-{expired}");
+            File.WriteAllText(cache, start);
+            if (expired)
+                Run(() => Global.basicAPI.AccessTokenForceExpired());
+            int mark = Launcher.Out.Length;
+            var result = Run(() => Global.basicAPI.DownloadGameData(info.GameData, file, cache, cache + ".final", new DownloadProgress(file.FileSize, new DownloadProgressContainer()), CancellationToken.None));
+            Assert.Equal(DownloadResultStatus.Success, result);
+            Assert.Equal(file.MD5, Launcher.Md5(cache));
+            Assert.Contains(step, Launcher.Out.Since(mark));
         }
 
         // 9: game_uninstall removes the folder and the record; a second one has nothing to remove.

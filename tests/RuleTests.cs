@@ -1,10 +1,9 @@
-// Tests of the rules the jobs rest on that need no server: reply parsing, download progress, the log
-// ring buffer and the 16:9 window snapping (a real Form handle: run under xvfb).
+// Tests of the rules the jobs rest on that need neither the server nor a window: reply parsing,
+// download progress and the log ring buffer.
 using System.Text.Json;
 using AllaTor;
 using AllaTor.API;
 using AllaTor.Util;
-using AllaTor.Windows;
 using Xunit;
 
 namespace Tests
@@ -81,21 +80,6 @@ namespace Tests
             ring.AddString("c");
             ring.AddString("d");
             Assert.Equal("b\nc\nd\n", ring.ToString().Replace("\r", ""));
-        }
-
-        // 5: a window being resized (WM_SIZING edge in WParam) snaps to a 16:9 client area of at least 960x540.
-        [Theory]
-        [InlineData(2, 0, 0, 1600, 800, 0, 0, 1600, 900)]      // right edge: height follows width at the bottom
-        [InlineData(4, 100, 100, 1700, 900, 100, 0, 1700, 900)] // top-left corner: height follows width at the top
-        [InlineData(6, 0, 0, 1000, 900, 0, 0, 1600, 900)]      // bottom edge: width follows height at the right
-        [InlineData(2, 10, 20, 800, 300, 10, 20, 970, 560)]    // too small: 960x540 from the top-left corner
-        public void Resized_window_snaps_to_16_9(int edge, int l, int t, int r, int b, int l2, int t2, int r2, int b2)
-        {
-            using var form = new System.Windows.Forms.Form();
-            _ = form.Handle;
-            var rect = new RECT { Left = l, Top = t, Right = r, Bottom = b };
-            AllaTor.Util.Form.AdjustWindowRect(form, 0, 960, 540, ref rect, edge);
-            Assert.Equal((l2, t2, r2, b2), (rect.Left, rect.Top, rect.Right, rect.Bottom));
         }
     }
 }

@@ -438,7 +438,8 @@ namespace AllaTor.API
 
                 //次のダウンロードへ
             }
-            return await DownloadFile(url, filepath, file.MD5, progress, cancellationToken);
+            // The whole file is at diff version 0, also for an entry that carries a diff.
+            return await DownloadFile(gameDataInfo.GetFullUrl(new GameDataOneFileInfo(file) { DiffVID = 0 }), filepath, file.MD5, progress, cancellationToken);
         }
 
         /// <summary>
