@@ -65,7 +65,9 @@ namespace Tests
             Server = StartServer();
 
             Global.Initialize();
-            File.Delete(Path.Combine(Global.AppDataDirectory, "install.json")); // left by a run that was cut short
+            // The machine's own install records are kept aside and put back at the end.
+            savedInstallJson = File.Exists(InstallJson) ? File.ReadAllBytes(InstallJson) : null;
+            File.Delete(InstallJson);
             Global.DownloadCacheDirectory = Path.Combine(Root, "cache");
             Global.LoadInstallInfomation();
             Global.Setting.Load();
@@ -93,9 +95,16 @@ namespace Tests
             return server;
         }
 
+        static string InstallJson => Path.Combine(Global.AppDataDirectory, "install.json");
+        byte[]? savedInstallJson;
+
         public void Dispose()
         {
             Server.Stop();
+            if (savedInstallJson != null)
+                File.WriteAllBytes(InstallJson, savedInstallJson);
+            else
+                File.Delete(InstallJson);
             try { Directory.Delete(Root, true); } catch (Exception) { }
         }
 

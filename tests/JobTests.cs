@@ -258,7 +258,7 @@ namespace Tests
         // token is refreshed and still completes.
         [Theory]
         [InlineData(false, "garbage!", "Range:bytes=8- -> 206")]
-        [InlineData(true, "Sample", "userAuthCodeRefresh")]
+        [InlineData(true, "Sample", "Range:bytes=6- -> 206")]
         public void Resumed_download_ends_with_the_right_file(bool expired, string start, string step)
         {
             Launcher.SignIn();

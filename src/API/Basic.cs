@@ -169,6 +169,9 @@ namespace AllaTor.API
                     if (response != null && !NoUseRefresh && response.StatusCode == (HttpStatusCode)TokenTimeoutStatus)
                     {
                         var res = await RefreshToken();
+                        // The retry carries the refreshed token, not the one that expired.
+                        if (headerParam != null && headerParam.ContainsKey("code"))
+                            headerParam["code"] = Global.AccessToken;
                         request = new HttpRequestMessage(method, fullUrl);
 
 
