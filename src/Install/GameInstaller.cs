@@ -21,6 +21,7 @@ namespace AllaTor.Install
     internal static class GameInstaller
     {
         private static readonly object logLock = new object();
+        private static readonly object downloadLock = new object();
 
         internal static void Log(string text)
         {
@@ -133,11 +134,17 @@ namespace AllaTor.Install
                 return null;
 
             var broken = new List<string>();
+            using var md5 = MD5.Create();
             foreach (var file in info.GameData.fileInfos)
             {
                 string path = Path.Combine(game.InstallDirectory, file.Dest);
-                using var md5 = MD5.Create();
-                if (!File.Exists(path) || string.Compare(Util.Misc.ToHex(md5.ComputeHash(File.ReadAllBytes(path))), file.MD5, true) != 0)
+                if (!File.Exists(path))
+                {
+                    broken.Add(file.Dest);
+                    continue;
+                }
+                using var fs = File.OpenRead(path);
+                if (string.Compare(Util.Misc.ToHex(md5.ComputeHash(fs)), file.MD5, true) != 0)
                     broken.Add(file.Dest);
             }
             return broken;
@@ -159,7 +166,7 @@ namespace AllaTor.Install
         private static async Task<InstallResult> RunDownload(string gameId, DownloadType type, Func<DownloadStatusInfo, Task<InstallResult>> work)
         {
             var status = new DownloadStatusInfo { GameID = gameId, DownloadType = type, DownloadStatus = DownloadStatus.Downloading };
-            lock (logLock)
+            lock (downloadLock)
             {
                 if (Global.NowDownloadings.Find(x => x.GameID == gameId) != null)
                     return InstallResult.Failed;

@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Text.Json;
 
 namespace AllaTor.Util
 {
@@ -11,9 +10,8 @@ namespace AllaTor.Util
         /// </summary>
         public bool GetProperty<T>(string propertyName, out T outValue, T fallback)
         {
-            if (_jsonElement.TryGetProperty(propertyName, out JsonElement value))
+            if (GetPropertyString(propertyName, out string text))
             {
-                string text = value.ValueKind == JsonValueKind.String ? value.GetString() ?? "" : value.GetRawText();
                 try
                 {
                     outValue = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
