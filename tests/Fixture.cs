@@ -60,7 +60,8 @@ namespace Tests
             probe.Stop();
             // Read once by Environment.Const / Global at type init: set before anything touches them.
             System.Environment.SetEnvironmentVariable("ALLATOR_ENVIRONMENT_URL", $"http://127.0.0.1:{Port}/");
-            System.Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "home"));
+            // As the README starts it: the Windows programs the launcher starts (dxdiag, ...) come from stubs/bin.
+            System.Environment.SetEnvironmentVariable("PATH", Path.Combine(repo, "stubs", "bin") + ":" + System.Environment.GetEnvironmentVariable("PATH"));
             Console.SetOut(Out);
             Server = StartServer();
 

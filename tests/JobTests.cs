@@ -326,6 +326,35 @@ namespace Tests
             }
         }
 
+        // 12: a game that crashes after game_run ends in the crash report dialog, each time in a row;
+        // its Send reaches crashReportSet with the module of the game's dump.
+        [Fact]
+        public void Crashed_game_ends_in_the_crash_report_dialog()
+        {
+            l.NewGame("2008", "crash=true");
+            l.Install("2008");
+            var ipc = new IpcServer();
+            Global.AuthIpcServer = ipc;
+            try
+            {
+                for (int crash = 0; crash < 2; crash++)
+                {
+                    int mark = Launcher.Out.Length;
+                    Assert.Contains("script: game_run_callback(\"2008\", true);", Launcher.Call(l.Page.GameBoot, "game_id", "2008"));
+                    Button? send = null;
+                    Launcher.Until(() => (send = (Button?)l.Form.Invoke(new Func<Button?>(() => Application.OpenForms.OfType<DumpReportDialog>()
+                        .SelectMany(d => d.Controls.Find("btnSend", true)).OfType<Button>().FirstOrDefault(b => b.Enabled)))) != null, 30);
+                    l.Form.Invoke(new Action(send!.PerformClick));
+                    Launcher.WaitFor(mark, "crash report 2008 module=Game.exe+0x", 30);
+                }
+            }
+            finally
+            {
+                ipc.Terminate();
+                Global.AuthIpcServer = null;
+            }
+        }
+
         // 13: the machine's SID and MAC address go to the page.
         [Fact]
         public void Machine_ids_go_to_the_page()

@@ -31,7 +31,7 @@ namespace NisWO
 
         public bool IsAuthSuccussed() { lock (gate) return authed; }
 
-        /// <summary>Runs the whole session; true when the game said BYE before the pipe closed.</summary>
+        /// <summary>Runs the whole session, until the game's process has ended; true when the game said BYE before the pipe closed.</summary>
         public bool Run(PipeStream pipeIn, PipeStream pipeOut, Process process, string userCode, Func<IntPtr> accessToken, Action<int> progress)
         {
             lock (writeGate) writer = new StreamWriter(pipeOut, new UTF8Encoding(false)) { AutoFlush = true, NewLine = "\n" };
@@ -84,6 +84,8 @@ namespace NisWO
                 lock (gate) { ended = true; endedAt = clock.ElapsedMilliseconds; }
             }
             API.LauncherAPI.Log($"AuthServer: session {GameID} ended, {(bye ? "normal (BYE)" : "abnormal")}");
+            // The session is the game's life: the pipe's end comes before the process has ended, so wait for it (bounded).
+            try { process.WaitForExit(10000); } catch (Exception) { }
             return bye;
         }
 
