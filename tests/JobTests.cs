@@ -89,6 +89,27 @@ namespace Tests
             Launcher.Until(() => Text() == "");
         }
 
+        // 4: leaving through the exit path (ExitApp, as the tray menu's Exit does) takes the tray icon away;
+        // on a second main window, so the shared one stays open for the other tests.
+        [Fact]
+        public void Exit_takes_the_tray_icon_away()
+        {
+            MainForm form = null!;
+            l.Form.Invoke(new Action(() => { form = new MainForm(); form.Show(); }));
+            var tray = (NotifyIcon)typeof(MainForm).GetField("_tray", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form)!;
+            try
+            {
+                Assert.NotNull(tray.Icon);
+                l.Form.Invoke(new Action(() => typeof(MainForm).GetMethod("ExitApp", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, null)));
+                Launcher.Until(() => form.IsDisposed);
+                Assert.Null(tray.Icon); // a disposed NotifyIcon is off the tray and holds no icon
+            }
+            finally
+            {
+                NisWO.AuthServer.SetShowDlc(l.Form.ShowDlcPage);
+            }
+        }
+
         // 5: window place and size, install folders and the cache folder survive setting.json.
         [Fact]
         public void Window_setting_survives_save_and_load()

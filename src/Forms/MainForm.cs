@@ -137,6 +137,7 @@ namespace AllaTor.Forms
 		private void MainForm_FormClosed(object? sender, FormClosedEventArgs e)
 		{
 			Global.AuthIpcServer?.ExitProcessRequest();
+			_tray.Dispose();	// Mono's NotifyIcon(IContainer) doesn't join components, so Dispose wouldn't take it off the tray
 		}
 
 		private void MainForm_Shown(object? sender, EventArgs e)
