@@ -367,6 +367,8 @@ namespace Tests
                         .SelectMany(d => d.Controls.Find("btnSend", true)).OfType<Button>().FirstOrDefault(b => b.Enabled)))) != null, 30);
                     l.Form.Invoke(new Action(send!.PerformClick));
                     Launcher.WaitFor(mark, "crash report 2008 module=Game.exe+0x", 30);
+                    // The sent report closes its dialog, so the next crash can't be answered by this one's Send.
+                    Launcher.Until(() => !(bool)l.Form.Invoke(new Func<bool>(() => Application.OpenForms.OfType<DumpReportDialog>().Any())));
                 }
             }
             finally
