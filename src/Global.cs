@@ -272,12 +272,13 @@ namespace AllaTor
         }
 
         /// <summary>
-        /// Writes only to the in-memory ring buffer. It neither raises OnAddLog nor writes to the
+        /// Writes to the in-memory ring buffer; a debug build also raises OnAddLog and writes the
         /// debug file.
         /// </summary>
         public static void AddLog(int level, string type, string text)
         {
             logBuffer.AddString($"{DateTime.Now}\t{level}\t{type}\t{text}");
+            AddLogDbg(level, type, text);
         }
 
         // $DEBUG

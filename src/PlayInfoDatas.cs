@@ -124,48 +124,51 @@ namespace AllaTor
             }
 
             // The semaphore is not re-entrant. Calling Save or Load while holding it from the same
-            // thread deadlocks. An exception before Release leaves it held, which blocks every
-            // later Save and Load.
+            // thread deadlocks.
             saveLoadSema.Wait();
-
-            string b;
-            using (MemoryStream ms = new MemoryStream())
-            using (Utf8JsonWriter w = new Utf8JsonWriter(ms))
+            try
             {
-                w.WriteStartObject();
-
-                playDatas.ForEach((item) =>
+                string b;
+                using (MemoryStream ms = new MemoryStream())
+                using (Utf8JsonWriter w = new Utf8JsonWriter(ms))
                 {
-                    // A progress of 200 means complete. It is reset to 0 before saving so that the
-                    // next launch does not read back only 200.
-                    if (item.AuthProgress == 200) // コンプリート時はリセットしておく（次のプレイ起動時に200しか取れなくなるところを防ぐ）
+                    w.WriteStartObject();
+
+                    playDatas.ForEach((item) =>
                     {
-                        item.AuthProgress = 0;
-                    }
-                    w.WriteString(item.GameID, item.Encode(UserCode));
-                });
+                        // A progress of 200 means complete. It is reset to 0 before saving so that the
+                        // next launch does not read back only 200.
+                        if (item.AuthProgress == 200) // コンプリート時はリセットしておく（次のプレイ起動時に200しか取れなくなるところを防ぐ）
+                        {
+                            item.AuthProgress = 0;
+                        }
+                        w.WriteString(item.GameID, item.Encode(UserCode));
+                    });
 
-                w.WriteEndObject();
-                w.Flush();
-                ms.Flush();
+                    w.WriteEndObject();
+                    w.Flush();
+                    ms.Flush();
 
-                ms.Position = 0;
-                byte[] buf = new byte[ms.Length];
-                ms.Read(buf, 0, buf.Length);
+                    ms.Position = 0;
+                    byte[] buf = new byte[ms.Length];
+                    ms.Read(buf, 0, buf.Length);
 
-                b = Global.basicAPI.LauncherAPI.encodeGameInfoData(buf, UserCode, "0");
+                    b = Global.basicAPI.LauncherAPI.encodeGameInfoData(buf, UserCode, "0");
+                }
+
+                // FileMode.Create truncates the existing file before the new data is written.
+                using (FileStream s = new FileStream(PlayDataFilePath, FileMode.Create, FileAccess.Write))
+                using (var w = new Utf8JsonWriter(s))
+                {
+                    w.WriteStartObject();
+                    w.WriteString("PlayData", b);
+                    w.WriteEndObject();
+                }
             }
-
-            // FileMode.Create truncates the existing file before the new data is written.
-            using (FileStream s = new FileStream(PlayDataFilePath, FileMode.Create, FileAccess.Write))
-            using (var w = new Utf8JsonWriter(s))
+            finally
             {
-                w.WriteStartObject();
-                w.WriteString("PlayData", b);
-                w.WriteEndObject();
+                saveLoadSema.Release();
             }
-
-            saveLoadSema.Release();
         }
 
         public void Load()

@@ -177,7 +177,7 @@ namespace AllaTor
                 while( true )
                 {
                     int result = await WaitEventAsync( duplicateBootEventFlag, 1000 );
-                    if( result == 0 )
+                    if( result == 0 && !mainForm.IsDisposed )
                     {
                         // 二重起動のイベント発行
                         onDuplicateBoot ??= () =>
@@ -191,7 +191,7 @@ namespace AllaTor
                             };
                         
                         // Invoke blocks this task until the UI thread runs the delegate. A signal
-                        // that arrives after the form is disposed would throw here.
+                        // that arrives after the form is disposed is passed over.
                         mainForm.Invoke( onDuplicateBoot );
                     }
                     else

@@ -195,6 +195,32 @@ namespace Tests
             Assert.Matches(new Regex("appInfoGet .*-> 419.*userAuthCodeRefresh .*-> 200.*appInfoGet .*-> 200", RegexOptions.Singleline), Launcher.Out.Since(mark));
         }
 
+        // 6: a refresh that doesn't help ends the call: the server still answers 419 after it, or refuses it
+        // (then the stored tokens stay).
+        [Fact]
+        public void Refresh_that_does_not_help_ends_the_call()
+        {
+            l.Server.Stop();
+            l.Server = new StoreServer.Server(l.Port, l.Data, 0); // every token has expired as soon as it is issued
+            l.Server.Start();
+            try
+            {
+                Launcher.SignIn();
+                var call = Task.Run(() => Global.basicAPI.GetAppSetting(new GameIdTokenParam("1001")));
+                Assert.True(call.Wait(TimeSpan.FromSeconds(30)), "the call kept refreshing");
+                Assert.Equal((HttpStatusCode)419, call.Result!.StatusCode);
+                var tokens = (Global.AccessToken, "unknown-refresh-token");
+                Global.RefreshToken = tokens.Item2;
+                Assert.False(Run(() => Global.basicAPI.RefreshToken())!.IsSuccess);
+                Assert.Equal(tokens, (Global.AccessToken, Global.RefreshToken));
+            }
+            finally
+            {
+                l.Server.Stop();
+                l.Server = l.StartServer();
+            }
+        }
+
         // 7: every file of the newest version lands with the right MD5, and install.json keeps the record.
         [Fact]
         public void Install_puts_every_file_and_records_it()
@@ -246,6 +272,10 @@ namespace Tests
             Assert.Equal(InstallResult.Complete, Run(() => GameInstaller.Install("2001", dir, _ => { })));
             Assert.Contains($"GET /files/2001/0/{story.ID} Range:bytes=20- -> 206", Launcher.Out.Since(mark));
             Assert.Equal(Launcher.Tree(Path.Combine(l.Data, "games", "2001", "1.0.0")), Launcher.Tree(Path.Combine(dir, "SampleQuest")));
+
+            // A download cancelled before its request goes out ends as cancelled, not as retried.
+            var cut = Path.Combine(l.Root, "cancelled-2001");
+            Assert.Equal(DownloadResultStatus.Canceled, Run(() => Global.basicAPI.DownloadGameData(info.GameData, story, cut, cut + ".final", new DownloadProgress(story.FileSize, new DownloadProgressContainer()), new CancellationToken(true))));
         }
 
         // 8: game_update patches changed files (diffs), adds new ones, removes dropped ones and records the version.
@@ -375,6 +405,33 @@ namespace Tests
             {
                 ipc.Terminate();
                 Global.AuthIpcServer = null;
+            }
+        }
+
+        // 12: a dump.txt whose last line is a label without a line end is still read; its Send reports the value.
+        [Fact]
+        public void Crash_dump_ending_without_a_line_end_is_reported()
+        {
+            Launcher.SignIn();
+            using var game = Process.Start("sleep", "1.5")!;
+            game.WaitForExit();
+            var dump = Directory.CreateDirectory(Path.Combine(Global.CrashDumpDirectory, $"{game.StartTime.AddSeconds(1):yyyyMMdd_HHmmss}_{game.Id}")).FullName;
+            File.WriteAllText(Path.Combine(dump, "dump.txt"), "ExceptionAddress: 0x0000000000401000\nExceptionCode: 0xC0000005\nExceptionFlags: 0x00000001");
+            int mark = Launcher.Out.Length;
+            var check = Task.Run(() => DumpReportDialog.CrashReportCheck(game, "/games/3010/Game.exe", "3010", l.Form, DumpReportType.Crash));
+            try
+            {
+                Button? send = null;
+                Launcher.Until(() => (send = (Button?)l.Form.Invoke(new Func<Button?>(() => Application.OpenForms.OfType<DumpReportDialog>()
+                    .SelectMany(d => d.Controls.Find("btnSend", true)).OfType<Button>().FirstOrDefault(b => b.Enabled)))) != null, 30);
+                l.Form.Invoke(new Action(send!.PerformClick));
+                Launcher.WaitFor(mark, "crash report 3010 module=/games/3010/Game.exe? address=0x401000 ex_code=0xc0000005 flags=1 ", 30);
+                Assert.True(check.Wait(TimeSpan.FromSeconds(30)));
+            }
+            finally
+            {
+                l.Form.Invoke(new Action(() => Application.OpenForms.OfType<DumpReportDialog>().ToList().ForEach(d => d.Close())));
+                Directory.Delete(dump, true);
             }
         }
 

@@ -1,5 +1,5 @@
 // Tests of the rules the jobs rest on that need neither the server nor a window: reply parsing,
-// download progress and the log ring buffer.
+// dates, download progress, the locked list and the log ring buffer.
 using System.Text.Json;
 using AllaTor;
 using AllaTor.API;
@@ -67,6 +67,64 @@ namespace Tests
             Assert.Equal((1, 100L, false), (finished, container.Progress, container.IsFinish));
             b.AdddProgress(300);
             Assert.Equal((1, 100.0, true), (finished, container.ProgressPer, container.IsFinish));
+        }
+
+        // Reply values that don't parse: a URL reply without a usable "result" is an error; a version part
+        // that is not a number makes Version.TryParse false and the version check reply invalid.
+        [Fact]
+        public void Reply_values_that_do_not_parse_count_as_errors()
+        {
+            using var url = JsonDocument.Parse("{\"url\":\"http://h/dlc\"}");
+            var result = new GetUrlResult();
+            result.ParseToResult(url);
+            Assert.True(result.IsError);
+            Assert.True(AllaTor.API.Version.TryParse("1.2.3", null, out var version) && version.ToString() == "1.2.3.0");
+            Assert.False(AllaTor.API.Version.TryParse("1.x", null, out _));
+            using var badVersion = JsonDocument.Parse("{\"version\":\"\"}");
+            Assert.Throws<ExceptionInvalidJsonParam>(() => new VersionCheckResult().ParseToResult(badVersion));
+        }
+
+        // GetPropertyUtc: a time with an offset is converted to UTC; one without is taken as UTC as it stands.
+        [Theory]
+        [InlineData("2026-01-02T03:04:05+09:00", "2026-01-01T18:04:05")]
+        [InlineData("2026-01-02T03:04:05", "2026-01-02T03:04:05")]
+        public void Dates_are_read_as_utc(string text, string utc)
+        {
+            using var doc = JsonDocument.Parse($"{{\"d\":\"{text}\"}}");
+            var zone = System.Environment.GetEnvironmentVariable("TZ");
+            System.Environment.SetEnvironmentVariable("TZ", "America/New_York"); // a local zone that is not UTC
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                Assert.True(new JsonElementHelper(doc.RootElement).GetPropertyUtc("d", out DateTime value));
+                Assert.Equal((DateTime.Parse(utc), DateTimeKind.Utc), (value, value.Kind));
+            }
+            finally
+            {
+                System.Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
+            }
+        }
+
+        // ThreadSafeList: a call that throws (index out of range, a throwing predicate or action) leaves the list usable.
+        [Fact]
+        public void ThreadSafeList_stays_usable_after_a_call_throws()
+        {
+            var list = new ThreadSafeList<int>();
+            list.Add(1);
+            Predicate<int> bad = _ => throw new InvalidOperationException();
+            void Throws(Action call)
+            {
+                Assert.ThrowsAny<Exception>(call);
+                Assert.True(Task.Run(() => list.Count).Wait(2000), "the list stayed locked");
+            }
+            Throws(() => _ = list[5]);
+            Throws(() => list.Find(bad));
+            Throws(() => list.FindIndex(bad));
+            Throws(() => list.RemoveAll(bad));
+            Throws(() => list.ForEach(_ => throw new InvalidOperationException()));
+            Throws(() => list.ForEachAsync(_ => throw new InvalidOperationException()).Wait());
+            Assert.Equal(1, list.Count);
         }
 
         // LineStringBuffer: lines come out oldest first, and a full ring drops the oldest line.

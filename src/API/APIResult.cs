@@ -225,7 +225,7 @@ namespace AllaTor.API
                 JsonElementHelper helper = new(jsonDocument.RootElement);
 
                 helper.GetPropertyString("url", out this._url);
-                helper.GetProperty("result", out this._result);
+                helper.GetProperty("result", out this._result, -1000);
             }
         }
 
@@ -262,7 +262,8 @@ namespace AllaTor.API
                 if (jsonDocument.RootElement.TryGetProperty("version", out JsonElement versionElement))
                 {
                     string version = versionElement.GetString()!;
-                    Version.TryParse(version, null, out this.Version);
+                    if (!Version.TryParse(version, null, out this.Version))
+                        throw new ExceptionInvalidJsonParam();
                 }
             }
 

@@ -30,18 +30,19 @@ namespace AllaTor.API
         {
             result = new Version();
             var numbers = (s ?? "0").Split('.');
+            bool parsed = true;
 
             if (numbers.Length > 0)
-                result.Major = int.Parse(numbers[0]);
+                parsed &= int.TryParse(numbers[0], out result.Major);
             if (numbers.Length > 1)
-                result.Minor = int.Parse(numbers[1]);
+                parsed &= int.TryParse(numbers[1], out result.Minor);
             if (numbers.Length > 2)
-                result.Revision = int.Parse(numbers[2]);
+                parsed &= int.TryParse(numbers[2], out result.Revision);
             if (numbers.Length > 3)
-                result.Build = int.Parse(numbers[3]);
+                parsed &= int.TryParse(numbers[3], out result.Build);
 
-            // Split always returns at least one element, so this is always true.
-            return numbers.Length != 0;
+            // False when a part is not a number, such as an empty string.
+            return parsed;
         }
     }
 

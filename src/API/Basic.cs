@@ -112,12 +112,12 @@ namespace AllaTor.API
                     T? res = await HttpResponseToJsonResult<T>(response, IliegalStatusCallback);
 
                     // On token timeout, refresh once and repeat the same call; the repeated call
-                    // can refresh again if the server keeps returning 419.
+                    // does not refresh again, so a server that keeps returning 419 ends it.
                     if (!NoUseRefresh && res?.StatusCode == (HttpStatusCode)TokenTimeoutStatus)
                     {
                         var ret = await RefreshToken();
                         if (ret?.IsSuccess == true)
-                            return await PostToJsonFormatResult<T>(url, param, false, IliegalStatusCallback, postConfigureAwait);
+                            return await PostToJsonFormatResult<T>(url, param, true, IliegalStatusCallback, postConfigureAwait);
                     }
 
                     return res;
@@ -185,16 +185,14 @@ namespace AllaTor.API
 
                         response.Dispose();
 
-                        // The retry is sent without the cancellation token, so cancellation does
-                        // not stop it.
                         response = await _httpClient.SendAsync(
-                                   request, HttpCompletionOption.ResponseHeadersRead);
+                                   request, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
                     }
 
                     return response;
                 }
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
             {
                 Global.AddLogApiException(ex);
                 return null;
@@ -380,6 +378,10 @@ namespace AllaTor.API
                                     else
                                         continue;
                         }
+                        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+                        {
+                            return DownloadResultStatus.Canceled;
+                        }
                         catch (HttpRequestException ex)
                         {
                             Global.AddLogApiException(ex);
@@ -490,9 +492,10 @@ namespace AllaTor.API
 
         public async Task<RefreshTokenResult?> RefreshToken()
         {
-            var file = await CallPostAPI<RefreshTokenResult>("public/api/userAuthCodeRefresh", new RefreshTokenParam());
-            // Tokens are stored whenever any result comes back, even one with a non-OK status.
-            if (file != null)
+            // The refresh itself is never refreshed, so a 419 from it ends the call.
+            var file = await PostToJsonFormatResult<RefreshTokenResult>(Const.EnvironmentURL + "public/api/userAuthCodeRefresh", new RefreshTokenParam(), true, null, true);
+            // Tokens are stored only from a successful reply, so a refused refresh keeps the session.
+            if (file?.IsSuccess == true)
             {
                 Global.AccessToken = file.AccessToken;
                 Global.RefreshToken = file.RefreshToken;

@@ -142,7 +142,7 @@ namespace AllaTor.AppCertification
                         var clientHandle = newPipeIn.SafePipeHandle.DangerousGetHandle();
                         uint clientProcessId;
                         AllaTor.Windows.API.GetNamedPipeClientProcessId(clientHandle, out clientProcessId);
-                        Thread newthread = new Thread(() => { PipeProcessThread(newPipeIn, newPipeOut, clientProcessId); pipes_.Remove(newPipeIn); pipes_.Remove(newPipeOut); });
+                        Thread newthread = new Thread(() => { PipeProcessThread(newPipeIn, newPipeOut, clientProcessId); pipes_.Remove(newPipeIn); pipes_.Remove(newPipeOut); newPipeIn.Dispose(); newPipeOut.Dispose(); });
                         newthread.Start();
                         connected = true;
                         break;
@@ -156,14 +156,14 @@ namespace AllaTor.AppCertification
                     continue;
                 }
 
-                // If shutdown stops a pending wait, a throwaway client connects to each unfaulted
-                // pipe so its pending connect completes before the pipe is disposed.
-                if (!inConnectTask.IsFaulted) {
+                // If shutdown stops a pending wait, a throwaway client connects to each pipe still
+                // waiting so its pending connect completes before the pipe is disposed.
+                if (!inConnectTask.IsCompleted) {
                     using (var dummyIn = new NamedPipeClientStream(".", pipeInName, PipeDirection.Out)) {
                         dummyIn.Connect();
                     }
                 }
-                if (!outConnectTask.IsFaulted) {
+                if (!outConnectTask.IsCompleted) {
                     using (var dummyOut = new NamedPipeClientStream(".", pipeOutName, PipeDirection.In)) {
                         dummyOut.Connect();
                     }
@@ -365,14 +365,13 @@ namespace AllaTor.AppCertification
                                 
                                 Global.AddLog(100, "TmpDbg", "call shutdowned");
                                 Global.MainForm?.GameShutdowned(authServer.GameID);
-
-                                // Removing the entry ends IsRunningGame for this game and lets
-                                // Terminate stop waiting.
-                                authServers.Remove(authServer, out _);
                             }
                             finally
                             {
                                 timeoutTcs?.Dispose();
+                                // Removing the entry ends IsRunningGame for this game and lets
+                                // Terminate stop waiting, also when the session threw.
+                                authServers.Remove(authServer, out _);
                             }
                         }
 

@@ -39,7 +39,7 @@ namespace AllaTor.Forms
             this.Load += this.MainForm_Load;
         }
 
-        private void MainForm_Load(object? sender, EventArgs e)
+        private async void MainForm_Load(object? sender, EventArgs e)
         {
             // This runs only when a saved window size has a positive area. The minimum size is
             // centred on the parent, or kept at the form's own position.
@@ -67,9 +67,9 @@ namespace AllaTor.Forms
                 this.Top = r.Top;
             }
 
-            // This is not awaited, so Load finishes while the WebView starts. The form is shown
-            // once the page source is set.
-            InitializeWebView();
+            // Load returns at the first await while the WebView starts; a failure reaches the
+            // application's exception handler. The form is shown once the page source is set.
+            await InitializeWebView();
         }
 
         private async Task InitializeWebView()
@@ -230,7 +230,7 @@ namespace AllaTor.Forms
             this.BeginInvoke(() => {
                 var dirName = "";
 
-                var dlg = new FolderBrowserDialog();
+                using var dlg = new FolderBrowserDialog();
 
                 if (dlg.ShowDialog(this) == DialogResult.OK)
                 {

@@ -83,18 +83,25 @@ namespace AllaTor.Forms
 			// exit code 0.
 			while(retry < 4)
             {
+				string tempFile = Path.GetTempFileName();
+				File.Delete(tempFile);
 				dxdiagResultPath = Path.Combine(
 					Path.GetTempPath(),
-					"dxdiagresult_" + Path.GetFileName(Path.GetTempFileName()));
+					"dxdiagresult_" + Path.GetFileName(tempFile));
 
 				using (var dxdiagProc = Process.Start("dxdiag", $"/t \"{dxdiagResultPath}\""))
                 {
 					if(dxdiagProc != null)
                     {
-						await dxdiagProc.WaitForExitAsync(_cts.Token);
+						try
+						{
+							await dxdiagProc.WaitForExitAsync(_cts.Token);
+						}
+						catch (OperationCanceledException) { }
 						if(_cts.Token.IsCancellationRequested)
                         {
 							dxdiagProc.Kill();
+							break;
 						}
 
 						if(dxdiagProc.ExitCode == 0)
@@ -188,6 +195,8 @@ namespace AllaTor.Forms
 					{
 						_pos += name.Length;
 						int lfpos = logString.IndexOf('\n', _pos);
+						if (lfpos < 0)
+							lfpos = logString.Length;
 						// Takes the rest of the line after the label and drops everything up to
 						// and including "0x", so TryParse gets bare hex. A missing label yields
 						// "", and the field stays 0.
@@ -272,7 +281,7 @@ namespace AllaTor.Forms
 
 			// UIに反映
 			Invoke(() => {
-				if (dxdiagResultPath.Length > 0)
+				if (_dxdiagResult.Length > 0)
 				{
 					chkAddDxdiag.Checked = true;
 					chkAddDxdiag.Enabled = true;
@@ -532,7 +541,8 @@ namespace AllaTor.Forms
 		//送信ボタン
 		private void btnSend_Click(object sender, EventArgs e)
 		{
-			// Read on the UI thread before SendReport moves off it.
+			// Read on the UI thread before SendReport moves off it; one send per report.
+			btnSend.Enabled = false;
 			apiParam.Message = txtAddInfo.Text;
 			Task.Run(SendReport);
 		}

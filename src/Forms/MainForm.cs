@@ -110,7 +110,7 @@ namespace AllaTor.Forms
 				}
 				if(result?.IsSuccess == true && result?.IsError == false)
 				{
-					_webView.Source = new Uri(result.URL);
+					Invoke(new Action(() => { _webView.Source = new Uri(result.URL); }));
 					if (setForeGround != 0)
 						Invoke(new Action(() => { this.Activate(); }));
 				}
@@ -144,7 +144,7 @@ namespace AllaTor.Forms
 		{
 		}
 
-		private void MainForm_Load(object? sender, EventArgs e)
+		private async void MainForm_Load(object? sender, EventArgs e)
 		{
 			if (Global.Setting.WindowSize.Width * Global.Setting.WindowSize.Height == 0)
 			{
@@ -171,7 +171,7 @@ namespace AllaTor.Forms
 				Top = r.Top;
 			}
 
-			InitializeWebView();
+			await InitializeWebView();
 		}
 
 		#region Version Check
@@ -448,7 +448,7 @@ namespace AllaTor.Forms
 		{
 			autoReloadTimer?.Dispose();
 			bool isError = (status >= 100 && status < 400);
-            bool hasError = (status == 0 && !isError);
+            bool hasError = !isError;
 			if (hasError)
 			{
 				var res = new ComponentResourceManager(typeof(MainForm));

@@ -173,10 +173,10 @@ namespace AllaTor.Util
                                 if(parent != null) {
                                     string file = path;
                                     // For a single file, the helper gets the parent folder and the
-                                    // full file path as a bare argument.
+                                    // full file path as one quoted argument.
                                     path = parent;
                                     NewArgs();
-                                    args.Add(file);
+                                    args.Add($"\"{file}\"");
                                 }
                             }
                             else

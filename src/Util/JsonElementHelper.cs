@@ -56,10 +56,10 @@ namespace AllaTor.Util
         {
             outValue = new DateTime();
             if (GetPropertyString(propertyName, out string strDateTime) &&
-                DateTime.TryParse(strDateTime.ToString(), out DateTime dateTime))
+                DateTime.TryParse(strDateTime.ToString(), null, System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal, out DateTime dateTime))
             {
-                // Ticks are kept and the time is relabelled UTC without conversion, so a parsed
-                // local time is not shifted.
+                // A time with a UTC or offset marker is converted to UTC; one without is taken as
+                // UTC as it stands, not shifted.
                 outValue = new DateTime(dateTime.Ticks, DateTimeKind.Utc);
                 return true;
             }

@@ -14,10 +14,10 @@ namespace AllaTor.Util
     {
         public List<T> Set(List<T> _list)
         {
-            // The old list is read before the lock is taken.
-            var _old = list;
+            List<T> _old;
             locker.Wait();
             {
+                _old = list;
                 list = _list;
             }
             locker.Release();
@@ -39,11 +39,15 @@ namespace AllaTor.Util
         {
             get
             {
-                T temp;
                 locker.Wait();
-                temp = list[index];
-                locker.Release();
-                return temp;
+                try
+                {
+                    return list[index];
+                }
+                finally
+                {
+                    locker.Release();
+                }
             }
         }
 
@@ -67,26 +71,40 @@ namespace AllaTor.Util
         public void RemoveAll(Predicate<T> match)
         {
             locker.Wait();
+            try
             {
                 list.RemoveAll(match);
             }
-            locker.Release();
+            finally
+            {
+                locker.Release();
+            }
         }
 
         public T? Find(Predicate<T> match)
         {
             locker.Wait();
-            T? temp = list.Find(match);
-            locker.Release();
-            return temp;
+            try
+            {
+                return list.Find(match);
+            }
+            finally
+            {
+                locker.Release();
+            }
         }
 
         public int FindIndex(Predicate<T> match)
         {
             locker.Wait();
-            int temp = list.FindIndex(match);
-            locker.Release();
-            return temp;
+            try
+            {
+                return list.FindIndex(match);
+            }
+            finally
+            {
+                locker.Release();
+            }
         }
 
         public int Count
@@ -107,28 +125,35 @@ namespace AllaTor.Util
         public void ForEach(Action<T> action)
         {
             locker.Wait();
+            try
             {
                 foreach(var item in list)
                 {
                     action.Invoke(item);
                 }
             }
-            locker.Release();
+            finally
+            {
+                locker.Release();
+            }
         }
         /// <summary>
-        /// async void: the caller cannot await completion, and exceptions are not returned. The
-        /// lock is held across every await.
+        /// The lock is held across every await; a faulted action ends the returned task.
         /// </summary>
-        public async void ForEachAsync(Func<T, Task> action)
+        public async Task ForEachAsync(Func<T, Task> action)
         {
             locker.Wait();
+            try
             {
                 foreach(var item in list)
                 {
                     await action.Invoke(item);
                 }
             }
-            locker.Release();
+            finally
+            {
+                locker.Release();
+            }
         }
 
         public T[] ToArray()

@@ -59,7 +59,13 @@ namespace Microsoft.Web.WebView2.WinForms
         public Uri Source
         {
             get => _source ?? new Uri("about:blank");
-            set { _source = value; Navigate(); }
+            set
+            {
+                // Like the real control, only the UI thread may navigate it.
+                if (InvokeRequired) throw new InvalidOperationException("CoreWebView2 can only be accessed from the UI thread.");
+                _source = value;
+                Navigate();
+            }
         }
 
         public event EventHandler<CoreWebView2WebMessageReceivedEventArgs>? WebMessageReceived;
