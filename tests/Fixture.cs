@@ -89,9 +89,9 @@ namespace Tests
             WaitFor(0, "GET /front/login.html -> 200", 60);
         }
 
-        public StoreServer.Server StartServer()
+        public StoreServer.Server StartServer(int tokenLifetimeSec = 3600)
         {
-            var server = new StoreServer.Server(Port, Data, 3600);
+            var server = new StoreServer.Server(Port, Data, tokenLifetimeSec);
             server.Start();
             return server;
         }
@@ -135,6 +135,15 @@ namespace Tests
                     throw new Xunit.Sdk.XunitException($"condition not met within {seconds} s");
                 Thread.Sleep(50);
             }
+        }
+
+        /// <summary>The Send button of an open report dialog, once its collection has enabled it.</summary>
+        internal Button EnabledReportSend()
+        {
+            Button? send = null;
+            Until(() => (send = (Button?)Form.Invoke(new Func<Button?>(() => Application.OpenForms.OfType<DumpReportDialog>()
+                .SelectMany(d => d.Controls.Find("btnSend", true)).OfType<Button>().FirstOrDefault(b => b.Enabled)))) != null, 30);
+            return send!;
         }
 
         /// <summary>Runs a page handler as MainForm does (on the thread pool) and returns the output it made.</summary>

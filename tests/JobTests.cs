@@ -201,8 +201,7 @@ namespace Tests
         public void Refresh_that_does_not_help_ends_the_call()
         {
             l.Server.Stop();
-            l.Server = new StoreServer.Server(l.Port, l.Data, 0); // every token has expired as soon as it is issued
-            l.Server.Start();
+            l.Server = l.StartServer(0); // every token has expired as soon as it is issued
             try
             {
                 Launcher.SignIn();
@@ -392,10 +391,7 @@ namespace Tests
                 {
                     int mark = Launcher.Out.Length;
                     Assert.Contains("script: game_run_callback(\"2008\", true);", Launcher.Call(l.Page.GameBoot, "game_id", "2008"));
-                    Button? send = null;
-                    Launcher.Until(() => (send = (Button?)l.Form.Invoke(new Func<Button?>(() => Application.OpenForms.OfType<DumpReportDialog>()
-                        .SelectMany(d => d.Controls.Find("btnSend", true)).OfType<Button>().FirstOrDefault(b => b.Enabled)))) != null, 30);
-                    l.Form.Invoke(new Action(send!.PerformClick));
+                    l.Form.Invoke(new Action(l.EnabledReportSend().PerformClick));
                     Launcher.WaitFor(mark, "crash report 2008 module=Game.exe+0x", 30);
                     // The sent report closes its dialog, so the next crash can't be answered by this one's Send.
                     Launcher.Until(() => !(bool)l.Form.Invoke(new Func<bool>(() => Application.OpenForms.OfType<DumpReportDialog>().Any())));
@@ -421,10 +417,7 @@ namespace Tests
             var check = Task.Run(() => DumpReportDialog.CrashReportCheck(game, "/games/3010/Game.exe", "3010", l.Form, DumpReportType.Crash));
             try
             {
-                Button? send = null;
-                Launcher.Until(() => (send = (Button?)l.Form.Invoke(new Func<Button?>(() => Application.OpenForms.OfType<DumpReportDialog>()
-                    .SelectMany(d => d.Controls.Find("btnSend", true)).OfType<Button>().FirstOrDefault(b => b.Enabled)))) != null, 30);
-                l.Form.Invoke(new Action(send!.PerformClick));
+                l.Form.Invoke(new Action(l.EnabledReportSend().PerformClick));
                 Launcher.WaitFor(mark, "crash report 3010 module=/games/3010/Game.exe? address=0x401000 ex_code=0xc0000005 flags=1 ", 30);
                 Assert.True(check.Wait(TimeSpan.FromSeconds(30)));
             }

@@ -93,11 +93,7 @@ namespace AllaTor.Forms
                 {
 					if(dxdiagProc != null)
                     {
-						try
-						{
-							await dxdiagProc.WaitForExitAsync(_cts.Token);
-						}
-						catch (OperationCanceledException) { }
+						await dxdiagProc.WaitForExitAsync(_cts.Token);
 						if(_cts.Token.IsCancellationRequested)
                         {
 							dxdiagProc.Kill();
