@@ -10,8 +10,8 @@ namespace AllaTor
     internal class DownloadStatusInfo : IDisposable
     {
         public string GameID = "";
-        private CancellationTokenSource cancelSouce = new CancellationTokenSource();
-        public bool CancelRequested { get { return cancelSouce.IsCancellationRequested; } }
+        private CancellationTokenSource cancelSource = new CancellationTokenSource();
+        public bool CancelRequested { get { return cancelSource.IsCancellationRequested; } }
         public DownloadType DownloadType;
         public DownloadStatus DownloadStatus;
 
@@ -20,17 +20,17 @@ namespace AllaTor
         /// </summary>
         public void Cancel()
         {
-            cancelSouce.Cancel();
+            cancelSource.Cancel();
         }
 
         public CancellationToken GetCancellationToken()
         {
-            return cancelSouce.Token;
+            return cancelSource.Token;
         }
 
         public void Dispose()
         {
-            cancelSouce.Dispose();
+            cancelSource.Dispose();
         }
     }
 }

@@ -380,9 +380,9 @@ namespace AllaTor
                             // memory the date is always kept in UTC.
                             info.InstallDate = info.InstallDate.ToUniversalTime();
 
-                            if (item.TryGetProperty("FileInfo", out System.Text.Json.JsonElement idate5))
+                            if (item.TryGetProperty("FileInfo", out System.Text.Json.JsonElement fileInfo))
                             {
-                                info.FileInfo = idate5.ToString();
+                                info.FileInfo = fileInfo.ToString();
                             }
 
                             newList.Add(info);
@@ -449,45 +449,45 @@ namespace AllaTor
             int depth = 1;
             var User = System.Security.Principal.WindowsIdentity.GetCurrent().User;
 
-            void RecursiveLog(string or)
+            void RecursiveLog(string entryPath)
             {
                 // depth sets how far the entry is indented. It starts at 1 and is 2 for the root
                 // entry. Each level adds one full-width space.
                 depth++;
                 try
                 {
-                    if (File.Exists(or))
+                    if (File.Exists(entryPath))
                     {
-                        FileInfo fi = new FileInfo(or);
+                        FileInfo fi = new FileInfo(entryPath);
                         System.Security.AccessControl.FileSecurity sec = fi.GetAccessControl();
                         System.Security.Principal.IdentityReference? owner = sec?.GetOwner(typeof(System.Security.Principal.SecurityIdentifier));
                         // Entries not owned by the current Windows user are marked with
                         // *[NotOwner].
                         bool isOwned = owner?.Value == User?.Value;
                         string ownedStr = isOwned ? "" : "*[NotOwner]";
-                        string espace = "";
+                        string indent = "";
                         for (int i = 0; i < depth; i++)
                         {
-                            espace += "　";
+                            indent += "　";
                         }
 
-                        Global.AddLog(100, "FileSystem", espace + Path.GetFileName(or) + " " + ownedStr);
+                        Global.AddLog(100, "FileSystem", indent + Path.GetFileName(entryPath) + " " + ownedStr);
                     }
-                    else if (Directory.Exists(or))
+                    else if (Directory.Exists(entryPath))
                     {
-                        DirectoryInfo di = new DirectoryInfo(or);
+                        DirectoryInfo di = new DirectoryInfo(entryPath);
                         System.Security.AccessControl.DirectorySecurity sec = di.GetAccessControl();
                         System.Security.Principal.IdentityReference? owner = sec?.GetOwner(typeof(System.Security.Principal.SecurityIdentifier));
                         bool isOwned = owner?.Value == User?.Value;
                         string ownedStr = isOwned ? "" : "*[NotOwner]";
-                        string espace = "";
+                        string indent = "";
                         for (int i = 0; i < depth; i++)
                         {
-                            espace += "　";
+                            indent += "　";
                         }
 
-                        Global.AddLog(100, "FileSystem", espace + Path.GetFileName(or) + " " + ownedStr);
-                        var files = Directory.EnumerateFileSystemEntries(or);
+                        Global.AddLog(100, "FileSystem", indent + Path.GetFileName(entryPath) + " " + ownedStr);
+                        var files = Directory.EnumerateFileSystemEntries(entryPath);
                         foreach (string each in files)
                         {
                             RecursiveLog(each);

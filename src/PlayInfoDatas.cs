@@ -78,7 +78,7 @@ namespace AllaTor
         /// Records are created on demand, so the first call for a game starts its total at 0 before
         /// adding.
         /// </summary>
-        public void AddLayTime(string gameid, ulong ms)
+        public void AddPlayTime(string gameid, ulong ms)
         {
             var targetGame = playDatas.Find(x => x.GameID == gameid);
             if (targetGame == null)

@@ -217,7 +217,7 @@ namespace AllaTor
             return Callback("download_cache_clear", result);
         }
 
-        public Task GetDpwnloadCacheDir(Dictionary<string, string> param)
+        public Task GetDownloadCacheDir(Dictionary<string, string> param)
         {
             return Callback("get_download_cache_dir", Global.DownloadCacheDirectory);
         }

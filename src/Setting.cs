@@ -112,9 +112,9 @@ namespace AllaTor
                     {
                         if( jsonReader.RootElement.TryGetProperty( "Window", out var windowElement ) )
                         {
-                            if( windowElement.TryGetProperty( "Position", out var posElemnt ) )
+                            if( windowElement.TryGetProperty( "Position", out var posElement ) )
                             {
-                                Util.JsonElementHelper helper = new Util.JsonElementHelper(posElemnt);
+                                Util.JsonElementHelper helper = new Util.JsonElementHelper(posElement);
                                 bool result = helper.GetProperty("X", out int x );
                                 // Both coordinates must parse. If one is missing, the previous
                                 // position is kept whole.
@@ -123,9 +123,9 @@ namespace AllaTor
                                     WindowPosition = new Point( x, y );
                                 }
                             }
-                            if( windowElement.TryGetProperty( "Size", out var sizeElemnt ) )
+                            if( windowElement.TryGetProperty( "Size", out var sizeElement ) )
                             {
-                                Util.JsonElementHelper helper = new Util.JsonElementHelper(sizeElemnt);
+                                Util.JsonElementHelper helper = new Util.JsonElementHelper(sizeElement);
                                 bool result = helper.GetProperty( "Width", out int w );
                                 result &= helper.GetProperty( "Height", out int h );
                                 if( result ) {

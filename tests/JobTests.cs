@@ -472,7 +472,7 @@ namespace Tests
             {
                 Assert.Contains($"script: set_download_cache_dir_callback(true, {json});", Launcher.Call(l.Page.SetDownloadCacheDir, "directory", dir));
                 Assert.True(Directory.Exists(dir));
-                Assert.Contains($"script: get_download_cache_dir_callback({json});", Launcher.Call(l.Page.GetDpwnloadCacheDir));
+                Assert.Contains($"script: get_download_cache_dir_callback({json});", Launcher.Call(l.Page.GetDownloadCacheDir));
                 Assert.Contains($"script: set_download_cache_dir_callback(false, {json});", Launcher.Call(l.Page.SetDownloadCacheDir, "directory", "relative/cache"));
                 Global.DownloadCacheDirectory = before;
                 new Setting().Load();
@@ -541,7 +541,7 @@ namespace Tests
         {
             Launcher.SignIn();
             var mine = new PlayInfoDatas("Uplay1");
-            mine.AddLayTime("3001", 5000);
+            mine.AddPlayTime("3001", 5000);
             mine.Save();
             File.Copy(Path.Combine(Global.LocalAppDirectory, "Uplay1.json"), Path.Combine(Global.LocalAppDirectory, "Uplay2.json"), true);
             int mark = Launcher.Out.Length;

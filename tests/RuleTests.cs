@@ -59,13 +59,13 @@ namespace Tests
             int finished = 0;
             var a = new DownloadProgress(100, container, _ => finished++);
             var b = new DownloadProgress(300, container);
-            a.AdddProgress(60);
-            b.AdddProgress(40);
+            a.AddProgress(60);
+            b.AddProgress(40);
             Assert.Equal(25.0, container.ProgressPer);
-            a.AdddProgress(40);
+            a.AddProgress(40);
             b.Reset();
             Assert.Equal((1, 100L, false), (finished, container.Progress, container.IsFinish));
-            b.AdddProgress(300);
+            b.AddProgress(300);
             Assert.Equal((1, 100.0, true), (finished, container.ProgressPer, container.IsFinish));
         }
 

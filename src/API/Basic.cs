@@ -280,7 +280,7 @@ namespace AllaTor.API
                                             {
                                                 // ディスク上の既存データを hash に流す
                                                 fs.Seek(0, SeekOrigin.Begin);
-                                                byte[] hasSrc = new byte[131072];
+                                                byte[] hashSrc = new byte[131072];
                                                 Task<int>? oldReadTask = null;
                                                 // int.MaxValue marks "no block read yet" so the
                                                 // first pass only starts a read; each later pass
@@ -291,12 +291,12 @@ namespace AllaTor.API
                                                 {
                                                     if (readed != int.MaxValue)
                                                     {
-                                                        md5.TransformBlock(hasSrc, 0, readed, null, 0);
-                                                        progress.AdddProgress(readed);
+                                                        md5.TransformBlock(hashSrc, 0, readed, null, 0);
+                                                        progress.AddProgress(readed);
                                                     }
                                                     readed = await oldReadTask;
-                                                    var tmp = hasSrc;
-                                                    hasSrc = buffer;
+                                                    var tmp = hashSrc;
+                                                    hashSrc = buffer;
                                                     buffer = tmp;
                                                 }
 
@@ -308,14 +308,14 @@ namespace AllaTor.API
                                                     {
                                                         if (readed != int.MaxValue)
                                                         {
-                                                            await fs.WriteAsync(hasSrc, 0, readed, cancellationToken);
-                                                            md5.TransformBlock(hasSrc, 0, readed, null, 0);
-                                                            progress.AdddProgress(readed);
+                                                            await fs.WriteAsync(hashSrc, 0, readed, cancellationToken);
+                                                            md5.TransformBlock(hashSrc, 0, readed, null, 0);
+                                                            progress.AddProgress(readed);
                                                         }
                                                         readed = await oldReadTask;
 
-                                                        var tmp = hasSrc;
-                                                        hasSrc = buffer;
+                                                        var tmp = hashSrc;
+                                                        hashSrc = buffer;
                                                         buffer = tmp;
                                                     }
                                                     // After reading existing data the stream position
@@ -347,7 +347,7 @@ namespace AllaTor.API
                                                         while ((readed = await networkStream.ReadAsync(buffer, 0, buffer.Length, cancellationToken)) > 0)
                                                         {
                                                             await cryptoStream.WriteAsync(buffer, 0, readed, cancellationToken);
-                                                            progress.AdddProgress(readed);
+                                                            progress.AddProgress(readed);
                                                         }
                                                         // The final block must be flushed before md5.Hash is
                                                         // read, otherwise Hash is not yet computed.
@@ -364,8 +364,8 @@ namespace AllaTor.API
                                             // checkMd5 must be a hex string; a malformed value
                                             // throws here and is caught below as a generic error
                                             // that uses up an attempt.
-                                            byte[] grade = Convert.FromHexString(checkMd5);
-                                            bool match = md5.Hash?.SequenceEqual(grade) ?? false;
+                                            byte[] expectedHash = Convert.FromHexString(checkMd5);
+                                            bool match = md5.Hash?.SequenceEqual(expectedHash) ?? false;
 
                                             if (match)
                                                 // 成功
@@ -430,7 +430,7 @@ namespace AllaTor.API
                 var ret = await DownloadFile(url, patchFile, patch.DiffMD5, progress, cancellationToken);
                 if (ret == DownloadResultStatus.Success)
                 {
-                    var patchResult = BsPatch.Patch(filepath, finalPath, patchFile, (progressValue) => { progress.AdddProgress(progressValue); });
+                    var patchResult = BsPatch.Patch(filepath, finalPath, patchFile, (progressValue) => { progress.AddProgress(progressValue); });
                     // Success needs both a zero patch result and progress reaching its end.
                     if (patchResult == 0 && progress.IsFinish == true)
                         return DownloadResultStatus.Success;
@@ -439,7 +439,7 @@ namespace AllaTor.API
                 progress.Reset();
                 // Counts the diff size as done so the full-file download that follows reports
                 // progress from that point.
-                progress.AdddProgress(patch.DiffFileSize);
+                progress.AddProgress(patch.DiffFileSize);
 
                 //次のダウンロードへ
             }

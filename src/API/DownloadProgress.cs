@@ -56,7 +56,7 @@ namespace AllaTor.API
         /// The finish callback fires only on the step that makes Progress equal Size. Overshooting
         /// never fires it, and a later Reset then refinish fires it again.
         /// </summary>
-        public void AdddProgress(long add)
+        public void AddProgress(long add)
         {
             // The local progress and size fields are not synchronized; each DownloadProgress
             // should be updated from one thread at a time.

@@ -18,7 +18,7 @@ namespace AllaTor.AppCertification
 
         Thread thread;
 
-        class RunnningInfo
+        class RunningInfo
         {
             public required Process process;
         }
@@ -26,7 +26,7 @@ namespace AllaTor.AppCertification
         /// One entry per connected game process, keyed by its AuthServer; a game counts as running
         /// while its entry exists, and entries are removed only when that game's pipe session ends.
         /// </summary>
-        ConcurrentDictionary<AuthServer, RunnningInfo> authServers = new ConcurrentDictionary<AuthServer, RunnningInfo>();
+        ConcurrentDictionary<AuthServer, RunningInfo> authServers = new ConcurrentDictionary<AuthServer, RunningInfo>();
         public ThreadSafeList<string> BootFaileds = new ThreadSafeList<string>();
 
         public bool IsRunningGame => (authServers.Count > 0);
@@ -210,7 +210,7 @@ namespace AllaTor.AppCertification
                 {
                     UInt64 stackedTime = 0;
 
-                    CancellationTokenSource? timeoutTcs = null;
+                    CancellationTokenSource? timeoutCts = null;
                     try
                     {
                         // The rest of the session needs the game executable's path. When
@@ -220,13 +220,13 @@ namespace AllaTor.AppCertification
                         {
                             fullpath = clientProc.MainModule.FileName;
                             var authServer = new AuthServer(Global.basicAPI.LauncherAPI);
-                            authServers.TryAdd(authServer, new RunnningInfo { process = clientProc });
+                            authServers.TryAdd(authServer, new RunningInfo { process = clientProc });
                             stackedTime = 0;
 
                             // timeout thread
                             try
                             {
-                                timeoutTcs = new CancellationTokenSource();
+                                timeoutCts = new CancellationTokenSource();
                                 // Watchdog: kills the game if it is not authenticated within the
                                 // timeout after process start. It stops when auth succeeds, the
                                 // game exits, or the game was booted from the launcher.
@@ -273,14 +273,14 @@ namespace AllaTor.AppCertification
                                                 break;
                                             }
 
-                                            await Task.Delay(50, timeoutTcs.Token);
+                                            await Task.Delay(50, timeoutCts.Token);
                                         }
                                     }
                                     catch(TaskCanceledException)
                                     {
 
                                     }
-                                }, timeoutTcs.Token);
+                                }, timeoutCts.Token);
 
                                 // Adds the time reported by PlayTime to stackedTime. This runs
                                 // once per timer tick and once more at exit, so the total depends
@@ -334,7 +334,7 @@ namespace AllaTor.AppCertification
 
                                 // Stops the watchdog before the session is torn down, so it cannot
                                 // kill the process or report a timeout after Run has returned.
-                                timeoutTcs.Cancel();
+                                timeoutCts.Cancel();
 
                                 gameid = authServer.GameID;
                                 updateTpTimer.Dispose();
@@ -355,7 +355,7 @@ namespace AllaTor.AppCertification
                                 if (authRunResult) {
                                     Global.AddLog(100, "TmpDbg", "exit run ok finalize process");
                                     finalize_process();
-                                    Global.PlayInfoDatas?.AddLayTime(authServer.GameID, stackedTime);
+                                    Global.PlayInfoDatas?.AddPlayTime(authServer.GameID, stackedTime);
 
                                     Global.PlayInfoDatas?.Save();
                                     Global.PlayInfoDatas?.UploadPlayTime();
@@ -368,7 +368,7 @@ namespace AllaTor.AppCertification
                             }
                             finally
                             {
-                                timeoutTcs?.Dispose();
+                                timeoutCts?.Dispose();
                                 // Removing the entry ends IsRunningGame for this game and lets
                                 // Terminate stop waiting, also when the session threw.
                                 authServers.Remove(authServer, out _);

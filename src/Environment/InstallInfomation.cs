@@ -24,7 +24,7 @@ public class InstallInfomation
             // Without the folder there is nothing to scan, so the stored date is returned.
             if (!IsExistDirectory) return InstallDate;
 
-            DateTime checklLastestUpdateTime(string directory)
+            DateTime checkLastestUpdateTime(string directory)
             {
                 // An empty tree returns this tick-zero UTC value, matching the default
                 // InstallDate.
@@ -33,7 +33,7 @@ public class InstallInfomation
                 {
                     // Recursion reaches every nested folder, so deep trees cost one call per
                     // directory.
-                    DateTime lst_dir = checklLastestUpdateTime(dir);
+                    DateTime lst_dir = checkLastestUpdateTime(dir);
                     chk = chk < lst_dir ? lst_dir : chk;
                 }
                 foreach (var file in Directory.EnumerateFiles(directory))
@@ -44,7 +44,7 @@ public class InstallInfomation
                 }
                 return chk;
             }
-            return checklLastestUpdateTime(InstallDirectory);
+            return checkLastestUpdateTime(InstallDirectory);
         }
             
     }

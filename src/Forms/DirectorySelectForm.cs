@@ -36,10 +36,10 @@ namespace AllaTor.Forms
             postMethods_["directory_choose"] = new PostMethodInfo(OnDirectoryChoose);
             postMethods_["dialog_close"] = new PostMethodInfo(OnDialogClose);
 
-            this.Load += this.MainForm_Load;
+            this.Load += this.DirectorySelectForm_Load;
         }
 
-        private async void MainForm_Load(object? sender, EventArgs e)
+        private async void DirectorySelectForm_Load(object? sender, EventArgs e)
         {
             // This runs only when a saved window size has a positive area. The minimum size is
             // centred on the parent, or kept at the form's own position.

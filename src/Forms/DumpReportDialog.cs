@@ -389,7 +389,7 @@ namespace AllaTor.Forms
 			// Mono can't tell when a process it did not start exited (it gives year 1601): now stands in.
 			DateTime endTime   = process.HasExited && process.ExitTime >= startTime ? process.ExitTime : DateTime.Now;
 			int procId = process.Id;
-			var dir = Directory.EnumerateDirectories(Global.CrashDumpDirectory).Where(x =>
+			var dumpDirs = Directory.EnumerateDirectories(Global.CrashDumpDirectory).Where(x =>
 				{
 					return Regex.IsMatch(Path.GetFileName(x), matchCond);
 				}).Select(x =>
@@ -409,14 +409,14 @@ namespace AllaTor.Forms
 
 			// Newest folder first; only the most recent dump inside the process's lifetime is
 			// reported.
-			dir.Sort((x, y) =>
+			dumpDirs.Sort((x, y) =>
 			{
 				return y.dt.CompareTo(x.dt);
 			});
 
-			if (dir.Count() > 0)
+			if (dumpDirs.Count() > 0)
             {
-				string path = dir.First().x;
+				string path = dumpDirs.First().x;
 				var dialog = new DumpReportDialog(process, exepath, gameId, path, type);
 				Global.MainForm?.Invoke(() =>
 				{

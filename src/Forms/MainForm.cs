@@ -77,7 +77,7 @@ namespace AllaTor.Forms
 					postMethods_["game_download_cancel"] = new PostMethodInfo(postScript.GameDownloadCancel, true);
 					postMethods_["open_web_page"] = new PostMethodInfo(postScript.OpenWebPage, true);
 					postMethods_["download_cache_clear"] = new PostMethodInfo(postScript.ClearDownloadCache, false);
-					postMethods_["get_download_cache_dir"] = new PostMethodInfo(postScript.GetDpwnloadCacheDir, false);
+					postMethods_["get_download_cache_dir"] = new PostMethodInfo(postScript.GetDownloadCacheDir, false);
 					postMethods_["set_download_cache_dir"] = new PostMethodInfo(postScript.SetDownloadCacheDir, false);
 					postMethods_["directory_select"] = new PostMethodInfo(postScript.SelectDownloadCacheDir, true);
 				});
@@ -241,11 +241,11 @@ namespace AllaTor.Forms
 		{
 			if (installerZipStream == null)
 				return 1;
-			ZipArchive dir;
+			ZipArchive archive;
 			try
 			{
 				installerZipStream.Seek(0, SeekOrigin.Begin);
-				dir = new ZipArchive(installerZipStream);
+				archive = new ZipArchive(installerZipStream);
 			}
 			catch
 			{
@@ -287,7 +287,7 @@ namespace AllaTor.Forms
 
 			try
 			{
-				dir.ExtractToDirectory(tmpDir);
+				archive.ExtractToDirectory(tmpDir);
 			}
 			catch (Exception ex)
 			{
@@ -296,14 +296,14 @@ namespace AllaTor.Forms
 			}
 
 			var installerPath = Path.Combine(tmpDir,"MeltaDexInstaller.exe");
-			var msiPath1 = Path.Combine(tmpDir, "setup.msi");
+			var setupMsiPath = Path.Combine(tmpDir, "setup.msi");
 			var msiPath = Path.Combine(tmpDir, "ElreRo.msi");
 
 			if(!File.Exists(msiPath))
 			{
-				if (File.Exists(msiPath1))
+				if (File.Exists(setupMsiPath))
 				{
-					File.Move(msiPath1, msiPath);
+					File.Move(setupMsiPath, msiPath);
 				}
 			}
 			if (!File.Exists(installerPath) || !File.Exists(msiPath))
@@ -447,8 +447,8 @@ namespace AllaTor.Forms
 		private void setError(int status)
 		{
 			autoReloadTimer?.Dispose();
-			bool isError = (status >= 100 && status < 400);
-            bool hasError = !isError;
+			bool isSuccessStatus = (status >= 100 && status < 400);
+            bool hasError = !isSuccessStatus;
 			if (hasError)
 			{
 				var res = new ComponentResourceManager(typeof(MainForm));

@@ -154,7 +154,7 @@ namespace AllaTor.Util
                             List<string> args = new List<string>();
                             args.Add( $"-sid{currentUser.Value}" );
                             args.Add( $"-p\"{path}\"" );
-                            List<string> success = new List<string>();
+                            List<string> batches = new List<string>();
                             // Tracks the command-line length. Arguments are split into batches
                             // under 32000 characters, below the Windows limit of 32767.
                             int length = string.Join(' ', args).Length;
@@ -193,7 +193,7 @@ namespace AllaTor.Util
                                     string arg = $"-s\"{_path.Substring( path.Length + 1 )}\"";
                                     if( length + arg.Length + 1 > 32000 )
                                     {
-                                        success.Add( string.Join( ' ', args ) );
+                                        batches.Add( string.Join( ' ', args ) );
                                         NewArgs();
                                     }
                                     args.Add( arg );
@@ -201,8 +201,8 @@ namespace AllaTor.Util
                                 }
                             }
                             
-                            success.Add( string.Join( ' ', args ) );
-                            foreach(var arg in success)
+                            batches.Add( string.Join( ' ', args ) );
+                            foreach(var arg in batches)
                             {
                                 ProcessStartInfo info = new ProcessStartInfo
                                 {
