@@ -91,8 +91,8 @@ namespace AllaTor
         /// The settings file moved from the machine-wide folder to the per-user folder. The old
         /// path is kept so existing files can be moved over.
         /// </summary>
-        public static readonly string OldSettingFilePath = Path.Combine(AppDataDirectory, "setting.json");
-        public static readonly string SettingFilePath = Path.Combine(LocalAppDirectory, "setting.json");
+        public static readonly string OldSettingFilePath = Path.Combine(AppDataDirectory, SettingFile);
+        public static readonly string SettingFilePath = Path.Combine(LocalAppDirectory, SettingFile);
 
         public static Setting Setting = new Setting();
         private static StreamWriter? dbgLog = null!;
@@ -191,7 +191,7 @@ namespace AllaTor
             dbgLog = new StreamWriter(logFile);
             dbgLog.AutoFlush = true;
 
-            AddLog(0, "Boot", "Startup FenteVikPCGames");
+            AddLog(0, "Boot", "Startup " + ProductEngName);
         }
         
         public static void CheckDownloadCacheDirectory()

@@ -32,11 +32,6 @@ namespace AllaTor
             public static string ToHexString(byte[] bytes) => Util.Misc.ToHex(bytes).ToUpperInvariant();
         }
 
-        extension(System.Environment)
-        {
-            public static long TickCount64 => Stopwatch.GetTimestamp() * 1000 / Stopwatch.Frequency;
-        }
-
         extension(string)
         {
             public static string Join(char separator, IEnumerable<string> values) => string.Join(separator.ToString(), values);

@@ -140,7 +140,6 @@ namespace AllaTor
                 }
             };
 
-            string? assemblyName = System.Reflection.Assembly.GetExecutingAssembly().GetName().Name;
             // To customize application configuration such as set high DPI settings or default font,
             // see https://aka.ms/applicationconfiguration.
             ApplicationConfiguration.Initialize();
@@ -210,7 +209,6 @@ namespace AllaTor
             {
                 // Directories are judged by last write time here. The earlier pass used creation
                 // time. Failures per entry are ignored.
-                long time = System.Environment.TickCount64;
                 var entries = Directory.EnumerateDirectories(Global.CrashDumpDirectory) ;
                 foreach(string path in entries)
                 {

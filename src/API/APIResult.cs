@@ -190,7 +190,6 @@ namespace AllaTor.API
         {
             if (jsonDocument != null)
             {
-                JsonElement root = jsonDocument.RootElement;
                 JsonElementHelper helper = new(jsonDocument.RootElement);
 
                 helper.GetPropertyString("error", out this._Error);
@@ -221,7 +220,6 @@ namespace AllaTor.API
 
             if (jsonDocument != null)
             {
-                JsonElement root = jsonDocument.RootElement;
                 JsonElementHelper helper = new(jsonDocument.RootElement);
 
                 helper.GetPropertyString("url", out this._url);
@@ -292,7 +290,6 @@ namespace AllaTor.API
                 {
                     // Each array entry becomes one LauncherFileInfo; missing fields keep their
                     // defaults, so an entry can be added with an empty URL or a zero size.
-                    var count = fileInfoElement.GetArrayLength();
                     foreach (var fileInfo in fileInfoElement.EnumerateArray())
                     {
                         var fileInfoItem = new LauncherFileInfo();
@@ -369,7 +366,6 @@ namespace AllaTor.API
 
             if (jsonDocument != null)
             {
-                JsonElement root = jsonDocument.RootElement;
                 JsonElementHelper helper = new(jsonDocument.RootElement);
 
                 helper.GetPropertyString("combined_md5_checksum", out this.Md5);
@@ -399,7 +395,6 @@ namespace AllaTor.API
 
             if (jsonDocument != null)
             {
-                JsonElement root = jsonDocument.RootElement;
                 JsonElementHelper helper = new(jsonDocument.RootElement);
 
                 helper.GetPropertyString("access_token", out this.AccessToken);
@@ -427,7 +422,6 @@ namespace AllaTor.API
 
             if (jsonDocument != null)
             {
-                JsonElement root = jsonDocument.RootElement;
                 JsonElementHelper helper = new(jsonDocument.RootElement);
 
                 helper.GetPropertyString("access_token", out this.AccessToken);
@@ -463,11 +457,8 @@ namespace AllaTor.API
 
             if (jsonDocument != null)
             {
-                JsonElement root = jsonDocument.RootElement;
-
                 base.ParseToResult(jsonDocument);
 
-                GameDataFileInfo gameData = new();
                 JsonElementHelper helper = new(jsonDocument.RootElement);
 
                 if (helper.GetProperty("update", out int update))
@@ -516,7 +507,6 @@ namespace AllaTor.API
 
             if (jsonDocument != null)
             {
-                JsonElement root = jsonDocument.RootElement;
                 base.ParseToResult(jsonDocument);
 
                 GameDataFileInfo gameData = new();
@@ -533,7 +523,6 @@ namespace AllaTor.API
 
                 if (helper.TryGetElement("file_data", out JsonElement fileDataElement))
                 {
-                    var count = fileDataElement.GetArrayLength();
                     foreach (var fileData in fileDataElement.EnumerateArray())
                     {
                         var fileInfo = new GameDataOneFileInfo();
@@ -567,7 +556,6 @@ namespace AllaTor.API
 
                     if (deltaHelper.TryGetElement("update", out JsonElement updateElement))
                     {
-                        var count = updateElement.GetArrayLength();
                         foreach (var updateFile in updateElement.EnumerateArray())
                         {
                             JsonElementHelper updateHelper = new(updateFile);
@@ -614,7 +602,6 @@ namespace AllaTor.API
 
                     if (deltaHelper.TryGetElement("addition", out JsonElement addElement))
                     {
-                        var count = addElement.GetArrayLength();
                         foreach (var addFile in addElement.EnumerateArray())
                         {
                             JsonElementHelper addHelper = new(addFile);
@@ -636,7 +623,6 @@ namespace AllaTor.API
 
                     if (deltaHelper.TryGetElement("remove", out JsonElement removeElement))
                     {
-                        var count = removeElement.GetArrayLength();
                         foreach (var removeFile in removeElement.EnumerateArray())
                         {
                             var removeInfo = new GameDataOneRemoveFileInfo();
@@ -690,7 +676,6 @@ namespace AllaTor.API
 
             if (jsonDocument != null)
             {
-                JsonElement root = jsonDocument.RootElement;
                 JsonElementHelper helper = new(jsonDocument.RootElement);
 
                 helper.GetPropertyString("server_public_key", out this.PublicKey);
@@ -724,7 +709,6 @@ namespace AllaTor.API
 
             if (jsonDocument != null)
             {
-                JsonElement root = jsonDocument.RootElement;
                 JsonElementHelper helper = new(jsonDocument.RootElement);
 
                 helper.GetPropertyString("Title", out this.Title);

@@ -69,8 +69,7 @@ namespace AllaTor.API
     {
         public override HttpContent GetParameterContent()
         {
-            var jsonContent = new StringContent(ParamRawString, Encoding.UTF8, "application/x-www-form-urlencoded");
-            return jsonContent;
+            return new StringContent(ParamRawString, Encoding.UTF8, "application/x-www-form-urlencoded");
         }
     }
     internal abstract class ApiParamToken : ApiParam
@@ -84,8 +83,7 @@ namespace AllaTor.API
 
         public override HttpContent GetParameterContent()
         {
-            var jsonContent = new StringContent(ParamRawString, Encoding.UTF8, "application/x-www-form-urlencoded");
-            return jsonContent;
+            return new StringContent(ParamRawString, Encoding.UTF8, "application/x-www-form-urlencoded");
         }
     }
 

@@ -100,8 +100,8 @@ namespace AllaTor.API
         {
             try
             {
-                var jsonContent = param.GetParameterContent();
-                using (var response = await _httpClient.PostAsync(url, jsonContent).ConfigureAwait(postConfigureAwait))
+                var content = param.GetParameterContent();
+                using (var response = await _httpClient.PostAsync(url, content).ConfigureAwait(postConfigureAwait))
                 {
 
                     // Default rule: a 419 is treated as handled so no failure event fires before
@@ -138,8 +138,7 @@ namespace AllaTor.API
 
         public async Task<T?> CallPostAPI<T>(string url, ApiParamToken param, bool NoUseRefresh = false, Func<HttpResponseMessage, bool>? IliegalStatusCallback = null, bool postConfigureAwait = true) where T : JsonDocumentResult, new()
         {
-            var JsonResult = await PostToJsonFormatResult<T>(Const.EnvironmentURL + url, param, NoUseRefresh, IliegalStatusCallback, postConfigureAwait);
-            return JsonResult;
+            return await PostToJsonFormatResult<T>(Const.EnvironmentURL + url, param, NoUseRefresh, IliegalStatusCallback, postConfigureAwait);
         }
 
         public async Task<HttpResponseMessage?> CallSendAPI(HttpMethod method, string fullUrl, ApiParamToken? bodyParam, Dictionary<string, string>? headerParam, CancellationToken cancellationToken, bool NoUseRefresh = false, long addRange = 0)
@@ -168,7 +167,7 @@ namespace AllaTor.API
                     // so the retry runs even if it failed.
                     if (response != null && !NoUseRefresh && response.StatusCode == (HttpStatusCode)TokenTimeoutStatus)
                     {
-                        var res = await RefreshToken();
+                        await RefreshToken();
                         // The retry carries the refreshed token, not the one that expired.
                         if (headerParam != null && headerParam.ContainsKey("code"))
                             headerParam["code"] = Global.AccessToken;
@@ -201,20 +200,17 @@ namespace AllaTor.API
 
         public async Task<VersionCheckResult?> LauncherVersionCheck()
         {
-            var result = await CallPostAPI<VersionCheckResult>("public/api/launcherVersionCheck", new NoneParam(), null);
-            return result;
+            return await CallPostAPI<VersionCheckResult>("public/api/launcherVersionCheck", new NoneParam(), null);
         }
 
         public async Task<GetLauncherInfoResult?> GetLauncherInfo(GetLauncherFileParam param)
         {
-            var result = await CallPostAPI<GetLauncherInfoResult>("public/api/launcherFileInfo", param);
-            return result;
+            return await CallPostAPI<GetLauncherInfoResult>("public/api/launcherFileInfo", param);
         }
 
         public async Task<DownloadLauncherResult> DownloadLauncher(LauncherFileInfo fileInfo, Stream stream)
         {
-            var result = await DownloadFile<DownloadLauncherResult>(fileInfo, stream);
-            return result;
+            return await DownloadFile<DownloadLauncherResult>(fileInfo, stream);
         }
 
 
@@ -472,14 +468,12 @@ namespace AllaTor.API
 
         public async Task<GetGameVersionResult?> GetGameVersion(GameIdParam gameIdParam)
         {
-            var result = await CallPostAPI<GetGameVersionResult>("public/api/gameVersionGet", gameIdParam);
-            return result;
+            return await CallPostAPI<GetGameVersionResult>("public/api/gameVersionGet", gameIdParam);
         }
 
         public async Task<JsonNoneResult?> UnregistSid(GameIdTokenMachineIDParam gameIdParam)
         {
-            var result = await CallPostAPI<JsonNoneResult>("public/api/machineSidRelease", gameIdParam);
-            return result;
+            return await CallPostAPI<JsonNoneResult>("public/api/machineSidRelease", gameIdParam);
         }
 
         public async Task<GameVersionUpdateResult?> GameVersionUpdateCheck(GameVersionUpdateCheckParam param)
@@ -518,26 +512,22 @@ namespace AllaTor.API
 
         public async Task<AuthRsaKeyResult?> GetAuthRsaKey(GameIdTokenParam gameIdParam)
         {
-            var result = await CallPostAPI<AuthRsaKeyResult>("public/api/authRsaKeyGet", gameIdParam);
-            return result;
+            return await CallPostAPI<AuthRsaKeyResult>("public/api/authRsaKeyGet", gameIdParam);
         }
 
         public async Task<JsonNoneResult?> SetDownloadStatus(DownloadStatusParam param, bool postConfigureAwait = true)
         {
-            var result = await CallPostAPI<JsonNoneResult>("public/api/downloadStatusSet", param, false, null, postConfigureAwait);
-            return result;
+            return await CallPostAPI<JsonNoneResult>("public/api/downloadStatusSet", param, false, null, postConfigureAwait);
         }
 
         public async Task<GetUrlResult?> GameDlcListPageURL(GameIdParam param)
         {
-            var result = await CallPostAPI<GetUrlResult>("public/api/gameDlcListPageGet", param);
-            return result;
+            return await CallPostAPI<GetUrlResult>("public/api/gameDlcListPageGet", param);
         }
 
         public async Task<GetUrlResult?> GameDlcDetailPageURL(DlcIdParam param)
         {
-            var result = await CallPostAPI<GetUrlResult>("public/api/gameDlcDetailPageGet", param);
-            return result;
+            return await CallPostAPI<GetUrlResult>("public/api/gameDlcDetailPageGet", param);
         }
 
         public async Task GameAuthFailedSet(GameAuthFailedParam param)
@@ -554,22 +544,19 @@ namespace AllaTor.API
 
         public async Task<AppSettingResult?> GetAppSetting(GameIdTokenParam param)
         {
-            var result = await CallPostAPI<AppSettingResult>("public/api/appInfoGet", param);
-            return result;
+            return await CallPostAPI<AppSettingResult>("public/api/appInfoGet", param);
         }
 
         public async Task<JsonNoneResult?> AddPlayTime(GamePlayTimeParam param)
         {
-            var result = await CallPostAPI<JsonNoneResult>("public/api/gamePlayedTimeAdd", param);
-            return result;
+            return await CallPostAPI<JsonNoneResult>("public/api/gamePlayedTimeAdd", param);
         }
 
 
         public async Task<JsonNoneResult?> AccessTokenForceExpired()
         {
 
-            var result = await CallPostAPI<JsonNoneResult>("public/api/accessTokenForceExpired", new TokenCodeParam());
-            return result;
+            return await CallPostAPI<JsonNoneResult>("public/api/accessTokenForceExpired", new TokenCodeParam());
         }
 
 

@@ -18,7 +18,7 @@ namespace AllaTor.API
         /// Percentage from 0 to 100 of the total bytes; 0 when the total size is 0, so there is no
         /// divide by zero. For example, 250 of 1000 gives 25.
         /// </summary>
-        public double ProgressPer => Size == 0 ? 0 : ((double)Progress * 100) / (double)Size;
+        public double ProgressPer => Size == 0 ? 0 : ((double)Progress * 100) / Size;
         public long Progress => (long)progress;
         public long Size => (long)size;
         internal bool IsFinish => (long)progress == (long)size;

@@ -185,9 +185,7 @@ namespace AllaTor.AppCertification
         /// </summary>
         async Task<AllaTor.API.JsonNoneResult> UpdatePlaytime(UInt64 time, string gameid)
         {
-            var task = Global.basicAPI.AddPlayTime(new API.GamePlayTimeParam { AddTimeMs = time, GameId = gameid });
-            var result = await task;
-            return result;
+            return await Global.basicAPI.AddPlayTime(new API.GamePlayTimeParam { AddTimeMs = time, GameId = gameid });
         }
 
         /// <summary>

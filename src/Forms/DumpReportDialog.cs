@@ -216,7 +216,7 @@ namespace AllaTor.Forms
 					System.Globalization.NumberStyles.HexNumber, null, out apiParam.Flags);
 				// Fallback when no [ExecModule] entry can be resolved: the exe path with a
 				// trailing "?".
-				apiParam.ModuleName = Path.Combine(new string[] { _exepath }) + "?";
+				apiParam.ModuleName = _exepath + "?";
 				int execModulePos = exceptionLog.IndexOf("[ExecModule]");
 				if (execModulePos >= 0)
 				{
@@ -523,7 +523,7 @@ namespace AllaTor.Forms
 					apiParam.GameVersion = Application.ProductVersion;
 				}
 
-				await Global.basicAPI.CrashReportSet(apiParam); ;
+				await Global.basicAPI.CrashReportSet(apiParam);
 
 				// SendReport runs on the thread pool, so closing goes through the UI thread.
 				Invoke(() =>

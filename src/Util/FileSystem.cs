@@ -140,10 +140,8 @@ namespace AllaTor.Util
                     SecurityIdentifier? currentUser = current.User;
                     if(currentUser != null)
                     {
-                        string history = path;
                         try
                         {
-                            List<string> successed = new List<string>(); 
                             foreach(string _path in fails)
                             {
                                 SetOwner(_path, currentUser);

@@ -56,7 +56,7 @@ namespace AllaTor.Util
         {
             outValue = new DateTime();
             if (GetPropertyString(propertyName, out string strDateTime) &&
-                DateTime.TryParse(strDateTime.ToString(), null, System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal, out DateTime dateTime))
+                DateTime.TryParse(strDateTime, null, System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal, out DateTime dateTime))
             {
                 // A time with a UTC or offset marker is converted to UTC; one without is taken as
                 // UTC as it stands, not shifted.
