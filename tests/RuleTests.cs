@@ -1,4 +1,4 @@
-// Tests of the rules the jobs rest on that need neither the server nor a window: reply parsing,
+// Tests of the rules the launcher rests on that need neither the server nor a window: reply parsing,
 // dates, download progress, the locked list and the log ring buffer.
 using System.Text.Json;
 using AllaTor;

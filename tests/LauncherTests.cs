@@ -1,4 +1,4 @@
-// Tests of the launcher's jobs (PLAN.md "The jobs", numbered as there), each through the launcher's own
+// Tests of what the launcher does for the page and the user, each through the launcher's own
 // code against the store server stand-in, with the launcher started in this process (Fixture.cs).
 using System.ComponentModel;
 using System.Diagnostics;
@@ -23,14 +23,14 @@ using Xunit;
 namespace Tests
 {
     [Collection("launcher")]
-    public class JobTests
+    public class LauncherTests
     {
         readonly Launcher l;
-        public JobTests(Launcher launcher) { l = launcher; }
+        public LauncherTests(Launcher launcher) { l = launcher; }
 
         static T Run<T>(Func<Task<T>> call) => Task.Run(call).Result;
 
-        // 1: the start reached the API session and the store's top page; with the server down the session is invalid.
+        // The start reached the API session and the store's top page; with the server down the session is invalid.
         [Fact]
         public void Start_opens_top_page_and_fails_without_server()
         {
@@ -49,7 +49,7 @@ namespace Tests
             Assert.False(Task.Run(() => new Basic()).Result.LauncherAPI.IsInvalidBasic);
         }
 
-        // 2: the self-update's pieces: newest version, its file info, and the zip whose MD5 MainForm checks.
+        // The self-update's pieces: newest version, its file info, and the zip whose MD5 MainForm checks.
         [Fact]
         public void SelfUpdate_finds_and_downloads_the_newest_launcher()
         {
@@ -75,7 +75,7 @@ namespace Tests
             }
         }
 
-        // 3: a page that can't be reached shows MainForm.resx's error text; the next good page hides it.
+        // A page that can't be reached shows MainForm.resx's error text; the next good page hides it.
         [Fact]
         public void Unreachable_page_shows_the_error_text()
         {
@@ -89,7 +89,7 @@ namespace Tests
             Launcher.Until(() => Text() == "");
         }
 
-        // 4: leaving through the exit path (ExitApp, as the tray menu's Exit does) takes the tray icon away;
+        // Leaving through the exit path (ExitApp, as the tray menu's Exit does) takes the tray icon away;
         // on a second main window, so the shared one stays open for the other tests.
         [Fact]
         public void Exit_takes_the_tray_icon_away()
@@ -110,7 +110,7 @@ namespace Tests
             }
         }
 
-        // 5: window place and size, install folders and the cache folder survive setting.json.
+        // Window place and size, install folders and the cache folder survive setting.json.
         [Fact]
         public void Window_setting_survives_save_and_load()
         {
@@ -128,7 +128,7 @@ namespace Tests
             Global.DownloadCacheDirectory = before;
         }
 
-        // 5: a window being resized (WM_SIZING edge in WParam) snaps to a 16:9 client area of at least 960x540.
+        // A window being resized (WM_SIZING edge in WParam) snaps to a 16:9 client area of at least 960x540.
         [Theory]
         [InlineData(2, 0, 0, 1600, 800, 0, 0, 1600, 900)]      // right edge: height follows width at the bottom
         [InlineData(4, 100, 100, 1700, 900, 100, 0, 1700, 900)] // top-left corner: height follows width at the top
@@ -146,7 +146,7 @@ namespace Tests
             Assert.Equal((ex1, ey1, ex2, ey2), (rect.Left, rect.Top, rect.Right, rect.Bottom));
         }
 
-        // 6: auth_code signs in with a known code (token and user code set) and not with an unknown one.
+        // auth_code signs in with a known code (token and user code set) and not with an unknown one.
         [Theory]
         [InlineData(Launcher.AliceCode, true)]
         [InlineData("no-such-code", false)]
@@ -158,7 +158,7 @@ namespace Tests
             Assert.Equal(ok, Global.AccessToken != "" && Global.UserCode != "");
         }
 
-        // 6: logout expires the token at the server, forgets the tokens and the user, and shows the top page.
+        // logout expires the token at the server, forgets the tokens and the user, and shows the top page.
         [Fact]
         public void LogOut_forgets_the_session()
         {
@@ -171,7 +171,7 @@ namespace Tests
             Launcher.WaitFor(mark, "GET /front/login.html -> 200");
         }
 
-        // 6: a call with an expired token (419) refreshes the token and is repeated, without a failure.
+        // A call with an expired token (419) refreshes the token and is repeated, without a failure.
         [Fact]
         public void Expired_token_is_refreshed_and_the_call_repeated()
         {
@@ -195,7 +195,7 @@ namespace Tests
             Assert.Matches(new Regex("appInfoGet .*-> 419.*userAuthCodeRefresh .*-> 200.*appInfoGet .*-> 200", RegexOptions.Singleline), Launcher.Out.Since(mark));
         }
 
-        // 6: a refresh that doesn't help ends the call: the server still answers 419 after it, or refuses it
+        // A refresh that doesn't help ends the call: the server still answers 419 after it, or refuses it
         // (then the stored tokens stay).
         [Fact]
         public void Refresh_that_does_not_help_ends_the_call()
@@ -220,7 +220,7 @@ namespace Tests
             }
         }
 
-        // 7: every file of the newest version lands with the right MD5, and install.json keeps the record.
+        // Every file of the newest version lands with the right MD5, and install.json keeps the record.
         [Fact]
         public void Install_puts_every_file_and_records_it()
         {
@@ -239,7 +239,7 @@ namespace Tests
             Assert.NotEqual("", record.FileInfo);
         }
 
-        // 7: game_download_cancel stops a running install; the next install resumes a cut file with a Range request.
+        // game_download_cancel stops a running install; the next install resumes a cut file with a Range request.
         [Fact]
         public void Install_cancelled_then_resumed_from_the_cache()
         {
@@ -277,7 +277,7 @@ namespace Tests
             Assert.Equal(DownloadResultStatus.Canceled, Run(() => Global.basicAPI.DownloadGameData(info.GameData, story, cut, cut + ".final", new DownloadProgress(story.FileSize, new DownloadProgressContainer()), new CancellationToken(true))));
         }
 
-        // 8: game_update patches changed files (diffs), adds new ones, removes dropped ones and records the version.
+        // game_update patches changed files (diffs), adds new ones, removes dropped ones and records the version.
         [Fact]
         public void Update_patches_adds_and_removes_and_records_the_version()
         {
@@ -291,7 +291,7 @@ namespace Tests
             Assert.Equal("1.1.0", Global.InstallGames.Find(x => x.GameID == "2002")!.Version);
         }
 
-        // 8: an update ends with the new version also when the user deleted a file it patches (whole file).
+        // An update ends with the new version also when the user deleted a file it patches (whole file).
         [Fact]
         public void Update_of_a_deleted_file_ends_with_the_new_version()
         {
@@ -304,7 +304,7 @@ namespace Tests
             Assert.Equal(Launcher.Tree(next), Launcher.Tree(Path.GetDirectoryName(Path.GetDirectoryName(story))!));
         }
 
-        // 7/6: a cut download resumed from a wrong start is fetched again whole; one resumed with an expired
+        // A cut download resumed from a wrong start is fetched again whole; one resumed with an expired
         // token is refreshed and still completes.
         [Theory]
         [InlineData(false, "garbage!", "Range:bytes=8- -> 206")]
@@ -325,7 +325,7 @@ namespace Tests
             Assert.Contains(step, Launcher.Out.Since(mark));
         }
 
-        // 9: game_uninstall removes the folder and the record; a second one has nothing to remove.
+        // game_uninstall removes the folder and the record; a second one has nothing to remove.
         [Fact]
         public void Uninstall_removes_the_folder_and_the_record()
         {
@@ -338,7 +338,7 @@ namespace Tests
             Assert.Contains("script: game_uninstall_callback(\"2003\", false);", Launcher.Call(l.Page.GameUnInstall, "game_id", "2003"));
         }
 
-        // 10: check_install reports the installed version; check_install_files names a deleted file.
+        // check_install reports the installed version; check_install_files names a deleted file.
         [Fact]
         public void Check_finds_the_install_and_a_missing_file()
         {
@@ -350,7 +350,7 @@ namespace Tests
             Assert.Contains("script: check_install_files_callback(\"2004\", false, [\"data/intro.txt\"]);", Launcher.Call(l.Page.CheckInstallFiles, "game_id", "2004"));
         }
 
-        // 11: game_run starts the game, it authenticates over the pipes (game_playing), plays, and its
+        // game_run starts the game, it authenticates over the pipes (game_playing), plays, and its
         // play time reaches the server before the page hears game_finish_callback.
         [Fact]
         public void Game_runs_authenticates_and_its_play_time_is_uploaded()
@@ -376,7 +376,7 @@ namespace Tests
             }
         }
 
-        // 12: a game that crashes after game_run ends in the crash report dialog, each time in a row;
+        // A game that crashes after game_run ends in the crash report dialog, each time in a row;
         // its Send reaches crashReportSet with the module of the game's dump.
         [Fact]
         public void Crashed_game_ends_in_the_crash_report_dialog()
@@ -404,7 +404,7 @@ namespace Tests
             }
         }
 
-        // 12: a dump.txt whose last line is a label without a line end is still read; its Send reports the value.
+        // A dump.txt whose last line is a label without a line end is still read; its Send reports the value.
         [Fact]
         public void Crash_dump_ending_without_a_line_end_is_reported()
         {
@@ -428,7 +428,7 @@ namespace Tests
             }
         }
 
-        // 13: the machine's SID and MAC address go to the page.
+        // The machine's SID and MAC address go to the page.
         [Fact]
         public void Machine_ids_go_to_the_page()
         {
@@ -437,7 +437,7 @@ namespace Tests
             Assert.Matches(hasNic ? @"script: get_mac_address_callback\(""[0-9A-F]{2}(-[0-9A-F]{2})+""\);" : @"script: get_mac_address_callback\(""""\);", Launcher.Call(l.Page.GetMacAddress));
         }
 
-        // 14: open_web_page hands http(s) addresses to the desktop's opener and nothing else.
+        // open_web_page hands http(s) addresses to the desktop's opener and nothing else.
         [Fact]
         public void Web_page_opens_in_the_browser_only_for_http()
         {
@@ -461,7 +461,7 @@ namespace Tests
             }
         }
 
-        // 15: the download cache folder is set (made and saved), read back, refused when relative, and cleared.
+        // The download cache folder is set (made and saved), read back, refused when relative, and cleared.
         [Fact]
         public void Download_cache_folder_is_set_read_and_cleared()
         {
@@ -489,7 +489,7 @@ namespace Tests
             }
         }
 
-        // 16: a running game's DLC request (AuthServer's callback) shows the DLC list or detail page.
+        // A running game's DLC request (AuthServer's callback) shows the DLC list or detail page.
         [Theory]
         [InlineData("", "/front/dlc/1001.html")]
         [InlineData("7", "/front/dlc/1001/7.html")]
@@ -504,7 +504,7 @@ namespace Tests
             Assert.Equal(page, l.WebView.Source.AbsolutePath);
         }
 
-        // 17: a failed call raises OnApiFailed; ApiFailedForm (as Program wires it) shows the status and
+        // A failed call raises OnApiFailed; ApiFailedForm (as Program wires it) shows the status and
         // body of an error reply, or the body of a 200 reply that could not be read.
         [Theory]
         [InlineData(false)]
