@@ -478,36 +478,36 @@ namespace AllaTor.API
 
         public async Task<GameVersionUpdateResult?> GameVersionUpdateCheck(GameVersionUpdateCheckParam param)
         {
-            var file = await CallPostAPI<GameVersionUpdateResult>("public/api/gameVersionUpdateCheck", param);
-            if (file?.IsSuccess != true)
+            var result = await CallPostAPI<GameVersionUpdateResult>("public/api/gameVersionUpdateCheck", param);
+            if (result?.IsSuccess != true)
                 return null;
-            return file;
+            return result;
         }
 
         public async Task<RefreshTokenResult?> RefreshToken()
         {
             // The refresh itself is never refreshed, so a 419 from it ends the call.
-            var file = await PostToJsonFormatResult<RefreshTokenResult>(Const.EnvironmentURL + "public/api/userAuthCodeRefresh", new RefreshTokenParam(), true, null, true);
+            var result = await PostToJsonFormatResult<RefreshTokenResult>(Const.EnvironmentURL + "public/api/userAuthCodeRefresh", new RefreshTokenParam(), true, null, true);
             // Tokens are stored only from a successful reply, so a refused refresh keeps the session.
-            if (file?.IsSuccess == true)
+            if (result?.IsSuccess == true)
             {
-                Global.AccessToken = file.AccessToken;
-                Global.RefreshToken = file.RefreshToken;
+                Global.AccessToken = result.AccessToken;
+                Global.RefreshToken = result.RefreshToken;
 
             }
-            return file;
+            return result;
         }
 
         public async Task<GetTokenResult?> GetToken(GetTokenParam param)
         {
-            var file = await CallPostAPI<GetTokenResult>("public/api/accessTokenGet", param);
-            if (file != null)
+            var result = await CallPostAPI<GetTokenResult>("public/api/accessTokenGet", param);
+            if (result != null)
             {
-                Global.AccessToken = file.AccessToken;
-                Global.RefreshToken = file.RefreshToken;
-                Global.UserCode = file.UserCode;
+                Global.AccessToken = result.AccessToken;
+                Global.RefreshToken = result.RefreshToken;
+                Global.UserCode = result.UserCode;
             }
-            return file;
+            return result;
         }
 
         public async Task<AuthRsaKeyResult?> GetAuthRsaKey(GameIdTokenParam gameIdParam)

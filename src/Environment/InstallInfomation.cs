@@ -39,8 +39,8 @@ public class InstallInfomation
                 foreach (var file in Directory.EnumerateFiles(directory))
                 {
                     // Converted to UTC so it compares consistently with the UTC start value.
-                    var finfo = (new FileInfo(file)).LastWriteTime.ToUniversalTime();
-                    chk = chk < finfo ? finfo : chk;
+                    var fileTime = (new FileInfo(file)).LastWriteTime.ToUniversalTime();
+                    chk = chk < fileTime ? fileTime : chk;
                 }
                 return chk;
             }

@@ -178,12 +178,12 @@ namespace AllaTor.Forms
                 // The maximized size and position are pinned to the current bounds, so maximizing
                 // leaves the window where it is. Returning here keeps base from overwriting the
                 // structure.
-                var n = (MINMAXINFO)Marshal.PtrToStructure(m.LParam, typeof(MINMAXINFO))!;
-                n.ptMaxSize.x = Width;
-                n.ptMaxSize.y = Height;
-                n.ptMaxPosition.x = Left;
-                n.ptMaxPosition.y = Top;
-                Marshal.StructureToPtr(n, m.LParam, true);
+                var mmi = (MINMAXINFO)Marshal.PtrToStructure(m.LParam, typeof(MINMAXINFO))!;
+                mmi.ptMaxSize.x = Width;
+                mmi.ptMaxSize.y = Height;
+                mmi.ptMaxPosition.x = Left;
+                mmi.ptMaxPosition.y = Top;
+                Marshal.StructureToPtr(mmi, m.LParam, true);
                 return;
             }
             base.WndProc(ref m);
