@@ -414,7 +414,7 @@ namespace AllaTor.Forms
 				return y.dt.CompareTo(x.dt);
 			});
 
-			if (dumpDirs.Count() > 0)
+			if (dumpDirs.Count > 0)
             {
 				string path = dumpDirs.First().x;
 				var dialog = new DumpReportDialog(process, exepath, gameId, path, type);

@@ -110,9 +110,12 @@ namespace AllaTor.Forms
 				}
 				if(result?.IsSuccess == true && result?.IsError == false)
 				{
-					Invoke(new Action(() => { _webView.Source = new Uri(result.URL); }));
-					if (setForeGround != 0)
-						Invoke(new Action(() => { this.Activate(); }));
+					Invoke(new Action(() =>
+					{
+						_webView.Source = new Uri(result.URL);
+						if (setForeGround != 0)
+							this.Activate();
+					}));
 				}
 			}
 		}
